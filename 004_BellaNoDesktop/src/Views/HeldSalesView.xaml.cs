@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace BellaNo.Desktop.Views;
+
+public partial class HeldSalesView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; behaviour is in the bound view model.
+    /// </summary>
+    public HeldSalesView()
+    {
+        InitializeComponent();
+    }
+}

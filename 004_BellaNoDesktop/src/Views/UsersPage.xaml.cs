@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+using BellaNo.Desktop.ViewModels;
+
+namespace BellaNo.Desktop.Views;
+
+public partial class UsersPage : Page
+{
+    /// <summary>
+    /// The view model is injected; bindings attach once the data context is set.
+    /// </summary>
+    public UsersPage(UsersViewModel viewModel)
+    {
+        InitializeComponent();
+        DataContext = viewModel;
+    }
+}
