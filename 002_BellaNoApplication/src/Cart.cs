@@ -94,7 +94,7 @@ public sealed class Cart : System.ComponentModel.INotifyPropertyChanged
         Product product = unit.Product
             ?? throw new BusinessException("Modèle de téléphone introuvable.");
 
-        if (unit.Status != PhoneStatus.Available)
+        if (unit.Status != PhoneStatus.InStock)
         {
             throw new BusinessException(
                 unit.Status == PhoneStatus.Sold

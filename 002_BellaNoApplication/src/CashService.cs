@@ -18,7 +18,7 @@ public sealed class CashService : ServiceBase
 
     public async Task<CashSession> OpenAsync(decimal openingFloat)
     {
-        User user = Session.Require(Permission.CashManage);
+        User user = Session.Require(Permission.Cash);
         NonNegative(openingFloat, "Fonds initial");
         await using ClickDbContext db = await DbAsync();
         // Only one session may be open at a time; CurrentAsync, AddExpenseAsync and CloseAsync
@@ -35,7 +35,7 @@ public sealed class CashService : ServiceBase
 
     public async Task<CashExpense> AddExpenseAsync(decimal amount, string reason)
     {
-        User user = Session.Require(Permission.CashManage);
+        User user = Session.Require(Permission.Cash);
         if (amount <= 0) throw new BusinessException("Montant invalide.");
         await using ClickDbContext db = await DbAsync();
         // Expenses always attach to the open session and are refused when none is open.
@@ -63,10 +63,10 @@ public sealed class CashService : ServiceBase
         // totals.
         List<Sale> sales = await db.Sales.AsNoTracking().Include(x => x.PaymentMethod)
             .Where(x => x.CashSessionId == sessionId && x.Status != SaleStatus.Cancelled).ToListAsync();
-        // Only returns settled as a refund reduce the drawer; other refund kinds are left out of
+        // Only returns paid back in cash reduce the drawer; card and other refunds are left out of
         // the total.
         List<decimal> refunds = await db.SaleReturns.AsNoTracking()
-            .Where(r => r.CashSessionId == sessionId && r.RefundKind == SaleRefundKind.Refund)
+            .Where(r => r.CashSessionId == sessionId && r.RefundKind == PaymentKind.Cash)
             .Select(r => r.RefundAmount).ToListAsync();
         List<RepairPayment> repairs = await db.RepairPayments.AsNoTracking().Include(p => p.PaymentMethod)
             .Where(p => p.CashSessionId == sessionId).ToListAsync();
@@ -88,7 +88,7 @@ public sealed class CashService : ServiceBase
     /// <summary>Clôture la caisse : fige les totaux et l'écart constaté.</summary>
     public async Task<CashSummary> CloseAsync(decimal countedCash, string? notes)
     {
-        User user = Session.Require(Permission.CashManage);
+        User user = Session.Require(Permission.Cash);
         NonNegative(countedCash, "Montant compté");
         await using ClickDbContext db = await DbAsync();
         CashSession? open = await db.CashSessions.FirstOrDefaultAsync(x => x.ClosedAt == null);
@@ -120,7 +120,7 @@ public sealed class CashService : ServiceBase
     /// <summary>Dernières sessions (historique des clôtures), la plus récente d'abord.</summary>
     public async Task<List<CashSession>> HistoryAsync(int take = 60)
     {
-        Session.Require(Permission.CashManage);
+        Session.Require(Permission.Cash);
         await using ClickDbContext db = await DbAsync();
         // Sessions are ordered by id, newest first, whether open or closed.
         return await db.CashSessions.AsNoTracking().Include(x => x.OpenedBy).Include(x => x.ClosedBy)
@@ -128,13 +128,3 @@ public sealed class CashService : ServiceBase
     }
 }
 
-/// <summary>Récapitulatif calculé de la caisse (session ouverte ou fermée).</summary>
-public sealed record CashSummary(CashSession Session, decimal CashSales, decimal CardSales,
-    decimal OtherSales, decimal Refunds, decimal Expenses, int SalesCount)
-{
-    /// <summary>
-    /// Refunds and expenses both come out of the drawer, but card and other takings never enter it.
-    /// Example: float 5000 + cash sales 12000 - refunds 1500 - expenses 800 = 14700 expected.
-    /// </summary>
-    public decimal ExpectedCash => Session.OpeningFloat + CashSales - Refunds - Expenses;
-}

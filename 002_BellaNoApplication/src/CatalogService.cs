@@ -23,7 +23,7 @@ public sealed class CatalogService : ServiceBase
     public async Task<Category> SaveCategoryAsync(int? id, string name, string? description,
         int? parentId, string? icon, string? color, bool isActive)
     {
-        var user = Session.Require(Permission.ProductManage);
+        var user = Session.Require(Permission.Products);
         await using var db = await DbAsync();
         name = Required(name, "Nom");
         // Only the direct self-parent case is checked here; a category placed under one of its own
@@ -61,7 +61,7 @@ public sealed class CatalogService : ServiceBase
 
     public async Task SetCategoryActiveAsync(int id, bool active)
     {
-        var user = Session.Require(Permission.ProductManage);
+        var user = Session.Require(Permission.Products);
         await using var db = await DbAsync();
         var cat = await db.Categories.FirstAsync(x => x.Id == id);
         cat.IsActive = active;
@@ -72,7 +72,7 @@ public sealed class CatalogService : ServiceBase
     /// <summary>Monte (-1) ou descend (+1) une catégorie parmi sa fratrie.</summary>
     public async Task MoveCategoryAsync(int id, int direction)
     {
-        Session.Require(Permission.ProductManage);
+        Session.Require(Permission.Products);
         await using var db = await DbAsync();
         var cat = await db.Categories.FirstAsync(x => x.Id == id);
         var siblings = await db.Categories.Where(x => x.ParentId == cat.ParentId)
@@ -102,7 +102,7 @@ public sealed class CatalogService : ServiceBase
 
     public async Task<Unit> AddUnitAsync(string name, string symbol, bool allowsDecimal)
     {
-        Session.Require(Permission.ProductManage);
+        Session.Require(Permission.Products);
         await using var db = await DbAsync();
         name = Required(name, "Nom de l'unité");
         if (await db.Units.AnyAsync(u => u.Name == name))
@@ -123,7 +123,7 @@ public sealed class CatalogService : ServiceBase
     public async Task<List<Product>> SearchProductsAsync(string? text = null, int? categoryId = null,
         bool includeInactive = false, int take = 500, ProductKind? kind = null)
     {
-        Session.Require(Permission.ProductView);
+        Session.Require(Permission.Products);
         await using var db = await DbAsync();
         var q = db.Products.AsNoTracking()
             .Include(p => p.Barcodes).Include(p => p.Unit)
@@ -194,7 +194,7 @@ public sealed class CatalogService : ServiceBase
 
     public async Task<Product> CreateProductAsync(ProductInput input)
     {
-        var user = Session.Require(Permission.ProductManage);
+        var user = Session.Require(Permission.Products);
         Validate(input);
         await using var db = await DbAsync();
         var tx = await db.Database.BeginTransactionAsync();
@@ -222,7 +222,7 @@ public sealed class CatalogService : ServiceBase
             await db.SaveChangesAsync();
 
             if (input.InitialQuantity != 0)
-                db.ApplyStock(p, input.InitialQuantity, StockMovementType.StockInitial, user.Id, Now, "Stock initial");
+                db.ApplyStock(p, input.InitialQuantity, StockMovementType.InitialStock, user.Id, Now, "Stock initial");
             db.Audit(user.Id, "Création produit", $"{p.Name} — achat {input.PurchasePrice} / vente {input.SalePrice}", Now);
             await db.SaveChangesAsync();
             await tx.CommitAsync();
@@ -233,7 +233,7 @@ public sealed class CatalogService : ServiceBase
 
     public async Task<Product> UpdateProductAsync(int id, ProductInput input)
     {
-        var user = Session.Require(Permission.ProductManage);
+        var user = Session.Require(Permission.Products);
         Validate(input);
         await using var db = await DbAsync();
         var p = await db.Products.Include(x => x.Barcodes).FirstOrDefaultAsync(x => x.Id == id)
@@ -287,7 +287,7 @@ public sealed class CatalogService : ServiceBase
 
     public async Task SetProductActiveAsync(int id, bool active)
     {
-        var user = Session.Require(Permission.ProductManage);
+        var user = Session.Require(Permission.Products);
         await using var db = await DbAsync();
         var p = await db.Products.FirstAsync(x => x.Id == id);
         p.IsActive = active;
@@ -369,7 +369,7 @@ public sealed class CatalogService : ServiceBase
     /// <summary>Crée ou modifie un fournisseur.</summary>
     public async Task<Supplier> SaveSupplierAsync(int? id, PartyInput input)
     {
-        var user = Session.Require(Permission.SupplierManage);
+        var user = Session.Require(Permission.Purchases);
         await using var db = await DbAsync();
         var s = id is null ? db.Suppliers.Add(new Supplier { CreatedAt = Now }).Entity
                            : await db.Suppliers.FirstAsync(x => x.Id == id);
@@ -386,7 +386,7 @@ public sealed class CatalogService : ServiceBase
     /// <summary>Crée ou modifie un client (carnet de crédit clients).</summary>
     public async Task<Customer> SaveCustomerAsync(int? id, PartyInput input)
     {
-        var user = Session.Require(Permission.CustomerManage);
+        var user = Session.Require(Permission.Clients);
         await using var db = await DbAsync();
         var c = id is null ? db.Customers.Add(new Customer { CreatedAt = Now }).Entity
                            : await db.Customers.FirstAsync(x => x.Id == id);
@@ -403,10 +403,10 @@ public sealed class CatalogService : ServiceBase
     /// <summary>Historique des ventes d'un client — base de la fidélisation.</summary>
     public async Task<List<Sale>> CustomerHistoryAsync(int customerId)
     {
-        Session.Require(Permission.CustomerManage);
+        Session.Require(Permission.Clients);
         await using var db = await DbAsync();
         return await db.Sales.AsNoTracking().Include(s => s.Lines)
-            .Where(s => s.CustomerId == customerId && s.Status != SaleStatus.Canceled)
+            .Where(s => s.CustomerId == customerId && s.Status != SaleStatus.Cancelled)
             .OrderByDescending(s => s.Id).ToListAsync();
     }
 
@@ -437,7 +437,7 @@ public sealed class CatalogService : ServiceBase
     /// </summary>
     public async Task<string> GenerateInternalBarcodeAsync()
     {
-        Session.Require(Permission.ProductManage);
+        Session.Require(Permission.Products);
         await using var db = await DbAsync();
         // The counter row is created on first use. It is persisted only by the SaveChangesAsync
         // below, together with the advanced value.

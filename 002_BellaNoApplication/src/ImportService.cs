@@ -31,7 +31,7 @@ public sealed class ImportService(IDbContextFactory<ClickDbContext> f, UserSessi
     {
         // The permission is checked before the file is opened, so an unauthorised user never
         // causes a read of the file.
-        Session.Require(Permission.ManageCatalog);
+        Session.Require(Permission.Products);
         // Any extension other than .xlsx, including .xls, goes through the CSV reader.
         var table = Path.GetExtension(path).Equals(".xlsx", StringComparison.OrdinalIgnoreCase)
             ? ReadXlsx(path)
@@ -121,7 +121,7 @@ public sealed class ImportService(IDbContextFactory<ClickDbContext> f, UserSessi
     /// <summary>Insère les lignes valides : catégories manquantes créées à la volée, entrée de stock initiale.</summary>
     public async Task<int> CommitAsync(IReadOnlyList<ImportRow> rows)
     {
-        var user = Session.Require(Permission.ManageCatalog);
+        var user = Session.Require(Permission.Products);
         // Only rows the preview left as Ok are inserted. The caller must pass the rows returned by
         // PreviewAsync.
         var ok = rows.Where(r => r.Status == ImportRowStatus.Ok).ToList();

@@ -155,7 +155,7 @@ public sealed class LicenseService(AppPaths paths, SettingsService settings, Tim
 
         // L'horloge a reculé par rapport à la dernière vérification : démo non fiable.
         if (lastSeen is { } seen && nowUtc < seen.AddHours(-1))
-            return new LicenseCheck(LicenseStatus.ClockRollback, data);
+            return new LicenseCheck(LicenseStatus.ClockTampered, data);
 
         // Reaching this point means the clock is no more than one hour behind the last trusted
         // time.

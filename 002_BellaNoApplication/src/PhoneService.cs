@@ -45,7 +45,7 @@ public sealed class PhoneService(IDbContextFactory<ClickDbContext> f, UserSessio
 
     public async Task<List<PhoneUnit>> SearchAsync(string? text = null, PhoneStatus? status = null, int? productId = null)
     {
-        Session.Require(Permission.ViewStock);
+        Session.Require(Permission.Stock);
         using var db = await DbAsync();
 
         IQueryable<PhoneUnit> query = db.PhoneUnits.AsNoTracking().Include(u => u.Product).Include(u => u.Supplier);
@@ -93,7 +93,7 @@ public sealed class PhoneService(IDbContextFactory<ClickDbContext> f, UserSessio
 
     public async Task<PhoneUnit> AddAsync(PhoneUnitInput input)
     {
-        var user = Session.Require(Permission.ManageCatalog);
+        var user = Session.Require(Permission.Products);
 
         using var db = await DbAsync();
         await using var tx = await db.Database.BeginTransactionAsync();
@@ -150,7 +150,7 @@ public sealed class PhoneService(IDbContextFactory<ClickDbContext> f, UserSessio
 
         // Each device adds exactly one unit to the product's stock. The movement type is Purchase
         // when linked to a purchase, and Entry otherwise.
-        db.ApplyStock(product, 1, purchaseId is null ? StockMovementType.Entry : StockMovementType.Purchase,
+        db.ApplyStock(product, 1, purchaseId is null ? StockMovementType.In : StockMovementType.Purchase,
             user.Id, now, "Téléphone " + unit.InternalCode, input.PurchasePrice,
             purchaseId: purchaseId);
 
@@ -160,7 +160,7 @@ public sealed class PhoneService(IDbContextFactory<ClickDbContext> f, UserSessio
 
     public async Task<PhoneUnit> UpdateAsync(int id, PhoneUnitInput input)
     {
-        var user = Session.Require(Permission.ManageCatalog);
+        var user = Session.Require(Permission.Products);
 
         Validate(input);
 
@@ -210,7 +210,7 @@ public sealed class PhoneService(IDbContextFactory<ClickDbContext> f, UserSessio
 
     public async Task SetReservedAsync(int id, bool reserved)
     {
-        var user = Session.Require(Permission.ManageCatalog);
+        var user = Session.Require(Permission.Products);
         using var db = await DbAsync();
 
         var unit = await db.PhoneUnits.FirstOrDefaultAsync(u => u.Id == id) ?? throw new BusinessException("Téléphone introuvable.");
@@ -231,7 +231,7 @@ public sealed class PhoneService(IDbContextFactory<ClickDbContext> f, UserSessio
     /// <summary>Cycle de vie de l'appareil — entrée en stock, ventes, retours et corrections, du plus ancien au plus récent.</summary>
     public async Task<List<PhoneEvent>> HistoryAsync(int id)
     {
-        Session.Require(Permission.ViewStock);
+        Session.Require(Permission.Stock);
         using var db = await DbAsync();
 
         var unit = await db.PhoneUnits.AsNoTracking().Include(u => u.Supplier).FirstOrDefaultAsync(u => u.Id == id)

@@ -26,7 +26,7 @@ public sealed record PhoneUnitInput
     /// <summary>
     /// Standard is what a handset gets when the caller sets no condition.
     /// </summary>
-    public PhoneCondition Condition { get; init; } = PhoneCondition.Standard;
+    public PhoneCondition Condition { get; init; } = PhoneCondition.New;
     public string? CosmeticState { get; init; }
     public string? FunctionalState { get; init; }
     public int? BatteryHealth { get; init; }

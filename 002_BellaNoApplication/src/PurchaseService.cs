@@ -26,7 +26,7 @@ public sealed class PurchaseService(IDbContextFactory<ClickDbContext> f, UserSes
 {
     public async Task<Purchase> CreateAsync(PurchaseRequest req)
     {
-        var u = Session.Require(Permission.PurchasesManage);
+        var u = Session.Require(Permission.Purchases);
         if (req.Lines.Count == 0) throw new BusinessException("La facture ne contient aucun produit.");
         if (req.Lines.Any(l => l.Quantity <= 0)) throw new BusinessException("Quantité invalide.");
         if (req.Lines.Any(l => l.UnitCost < 0)) throw new BusinessException("Prix d'achat invalide.");
@@ -101,7 +101,7 @@ public sealed class PurchaseService(IDbContextFactory<ClickDbContext> f, UserSes
             {
                 // Non-phone products raise plain stock quantity; phone lines take the branch above
                 // instead.
-                db.ApplyStock(p, line.Quantity, StockMovementType.PurchaseIn, u.Id, Now,
+                db.ApplyStock(p, line.Quantity, StockMovementType.Purchase, u.Id, Now,
                     purchase.Number, unitCost: line.UnitCost, purchaseId: purchase.Id);
             }
 
@@ -121,7 +121,7 @@ public sealed class PurchaseService(IDbContextFactory<ClickDbContext> f, UserSes
 
     public async Task<List<Purchase>> ListAsync(DateTime from, DateTime to, int? supplierId = null)
     {
-        Session.Require(Permission.PurchasesManage);
+        Session.Require(Permission.Purchases);
         await using var db = await DbAsync();
         var q = db.Purchases.AsNoTracking().Include(p => p.Supplier).Include(p => p.User).Include(p => p.Lines)
             .Where(p => p.Date >= from && p.Date < to);

@@ -4,10 +4,6 @@ using BellaNo.Domain;
 
 namespace BellaNo.Application;
 
-/// <summary>Ligne du ticket, déjà remisée.</summary>
-public sealed record ReceiptLine(string Name, decimal Quantity, decimal UnitPrice,
-                                 decimal Discount, decimal Total);
-
 /// <summary>
 /// Ticket de caisse = projection pure (aucun accès DB) : imprimable en texte pour les
 /// imprimantes thermiques.

@@ -19,7 +19,7 @@ public sealed class RepairService : ServiceBase
 		await using ClickDbContext db = await DbAsync();
 		IQueryable<Repair> q = db.Repairs.AsNoTracking();
 		if (status != null) q = q.Where(r => r.Status == status);
-		if (openOnly) q = q.Where(r => r.Status != RepairStatus.Livre && r.Status != RepairStatus.Annule);
+		if (openOnly) q = q.Where(r => r.Status != RepairStatus.Delivered && r.Status != RepairStatus.Cancelled);
 		if (!string.IsNullOrWhiteSpace(text))
 		{
 			// The search text is wrapped for a contains-style LIKE match. Any % or _ characters
@@ -70,7 +70,7 @@ public sealed class RepairService : ServiceBase
 		var repair = new Repair
 		{
 			Number = await db.NextNumberAsync("REP", Now),
-			Customer = customer, Status = RepairStatus.Depose,
+			Customer = customer, Status = RepairStatus.Received,
 			ReceivedAt = Now, UpdatedAt = Now, UserId = user.Id,
 		};
 		Apply(repair, input);
@@ -100,13 +100,13 @@ public sealed class RepairService : ServiceBase
 		User user = Session.Require(Permission.Repairs);
 		// Livre and Annule carry side effects, such as the delivery date and the stock return,
 		// that only DeliverAsync and CancelAsync perform.
-		if (status is RepairStatus.Livre or RepairStatus.Annule)
+		if (status is RepairStatus.Delivered or RepairStatus.Cancelled)
 			throw new BusinessException("Utilisez « Livrer » ou « Annuler » pour ce statut.");
 		await using ClickDbContext db = await DbAsync();
 		Repair repair = await LoadOpenAsync(db, id);
 		repair.Status = status;
 		// CompletedAt tracks only the Termine status. Moving back to any other status clears it.
-		repair.CompletedAt = status == RepairStatus.Termine ? Now : null;
+		repair.CompletedAt = status == RepairStatus.Ready ? Now : null;
 		repair.UpdatedAt = Now;
 		db.Audit(user.Id, "Statut réparation", repair.Number + " → " + RepairLabels.Status(status), Now);
 		await db.SaveChangesAsync();
@@ -125,7 +125,7 @@ public sealed class RepairService : ServiceBase
 		// transaction as the new part line.
 		Product product = await db.Products.FirstOrDefaultAsync(p => p.Id == productId)
 			?? throw new BusinessException("Pièce introuvable.");
-		if (product.Kind == ProductKind.Telephone)
+		if (product.Kind == ProductKind.Phone)
 			throw new BusinessException("Un téléphone ne peut pas être utilisé comme pièce.");
 		if (!product.IsActive) throw new BusinessException("« " + product.Name + " » est désactivé.");
 		// Fractional quantities are allowed, which is why the message shows up to three decimals.
@@ -196,7 +196,7 @@ public sealed class RepairService : ServiceBase
 		Repair repair = await LoadOpenAsync(db, repairId);
 		// Payment is only taken on Termine repairs. This keeps the amount fixed before money comes
 		// in.
-		if (repair.Status != RepairStatus.Termine)
+		if (repair.Status != RepairStatus.Ready)
 			throw new BusinessException("Le paiement se fait une fois la réparation terminée.");
 		if (repair.Total <= 0)
 			throw new BusinessException("Indiquez d'abord le montant de la réparation (main-d'œuvre et pièces).");
@@ -233,13 +233,13 @@ public sealed class RepairService : ServiceBase
 		User user = Session.Require(Permission.Repairs);
 		await using ClickDbContext db = await DbAsync();
 		Repair repair = await LoadOpenAsync(db, repairId);
-		if (repair.Status != RepairStatus.Termine)
+		if (repair.Status != RepairStatus.Ready)
 			throw new BusinessException("Seule une réparation « Terminé » peut être livrée.");
 		// A zero balance is required before delivery. SetStatusAsync and AddPaymentAsync both
 		// require Total above zero, so a repair that was never priced cannot be paid.
 		if (repair.Balance > 0)
 			throw new BusinessException("Reste à payer : " + Money.Format(repair.Balance, "DA") + ". Encaissez avant de livrer.");
-		repair.Status = RepairStatus.Livre;
+		repair.Status = RepairStatus.Delivered;
 		repair.DeliveredAt = Now;
 		repair.UpdatedAt = Now;
 		db.Audit(user.Id, "Livraison réparation", repair.Number, Now);
@@ -268,7 +268,7 @@ public sealed class RepairService : ServiceBase
 		foreach (RepairPart part in repair.Parts)
 			db.ApplyStock(products[part.ProductId], part.Quantity, StockMovementType.ReturnToStock,
 				user.Id, Now, "Annulation réparation " + repair.Number, part.UnitCost);
-		repair.Status = RepairStatus.Annule;
+		repair.Status = RepairStatus.Cancelled;
 		repair.CancelledAt = Now;
 		repair.CancelReason = why;
 		repair.UpdatedAt = Now;
@@ -286,10 +286,10 @@ public sealed class RepairService : ServiceBase
 		DateTime today = Now.Date;
 		// Open covers only these three statuses. Termine is counted separately, and any other
 		// status falls into neither count.
-		int open = await db.Repairs.CountAsync(r => r.Status == RepairStatus.Depose || r.Status == RepairStatus.EnCours
-			|| r.Status == RepairStatus.EnAttenteClient);
-		int done = await db.Repairs.CountAsync(r => r.Status == RepairStatus.Termine);
-		int delivered = await db.Repairs.CountAsync(r => r.Status == RepairStatus.Livre && r.DeliveredAt >= today);
+		int open = await db.Repairs.CountAsync(r => r.Status == RepairStatus.Received || r.Status == RepairStatus.InProgress
+			|| r.Status == RepairStatus.WaitingPart);
+		int done = await db.Repairs.CountAsync(r => r.Status == RepairStatus.Ready);
+		int delivered = await db.Repairs.CountAsync(r => r.Status == RepairStatus.Delivered && r.DeliveredAt >= today);
 		return (open, done, delivered);
 	}
 
@@ -297,7 +297,7 @@ public sealed class RepairService : ServiceBase
 	public async Task<List<Repair>> CustomerRepairsAsync(int customerId)
 	{
 		// This list needs the Customers permission rather than Repairs.
-		Session.Require(Permission.Customers);
+		Session.Require(Permission.Clients);
 		await using ClickDbContext db = await DbAsync();
 		return await db.Repairs.AsNoTracking().Where(r => r.CustomerId == customerId).OrderByDescending(r => r.Id).ToListAsync();
 	}

@@ -7,8 +7,8 @@ public sealed class ReportService(IDbContextFactory<BellaNo.Infrastructure.Click
 {
     public async Task<SalesReport> BuildAsync(ReportPeriod period)
     {
-        Session.Require(Permission.ViewSales);
-        bool canProfit = Session.Has(Permission.ViewProfit);
+        Session.Require(Permission.Reports);
+        bool canProfit = Session.Has(Permission.CostPrices);
         return await BuildInternalAsync(period, canProfit);
     }
 
@@ -16,7 +16,7 @@ public sealed class ReportService(IDbContextFactory<BellaNo.Infrastructure.Click
     {
         await using var db = await DbAsync();
         var q = db.Sales.AsNoTracking().Include(x => x.User).Include(x => x.Lines)
-            .Where(x => x.Status != SaleStatus.Draft && x.CompletedAt >= period.From && x.CompletedAt < period.To);
+            .Where(x => x.Status != SaleStatus.Hold && x.CompletedAt >= period.From && x.CompletedAt < period.To);
         // Returns are filtered by the seller of the original sale, not by who recorded the return.
         if (userId.HasValue) q = q.Where(x => x.UserId == userId);
         var sales = await q.ToListAsync();
@@ -85,7 +85,7 @@ public sealed class ReportService(IDbContextFactory<BellaNo.Infrastructure.Click
     public async Task<Dashboard> DashboardAsync()
     {
         var cur = Session.Current ?? throw new PermissionDeniedException("Aucun utilisateur connecté.");
-        bool full = cur.Has(Permission.ViewSales), canProfit = full && cur.Has(Permission.ViewProfit);
+        bool full = cur.Has(Permission.Reports), canProfit = full && cur.Has(Permission.CostPrices);
         // Without ViewSales, every figure and the recent list cover only the current user's sales.
         int? userId = full ? null : cur.Id;
         var today = await BuildInternalAsync(ReportPeriod.For(PeriodKind.Today, Now), canProfit, userId);

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using BellaNo.Domain;
-using BellaNo.Infrastructure.Data;
 
 namespace BellaNo.Application;
 

@@ -28,7 +28,7 @@ public sealed partial class SaleService
     // la vente mise en attente.
     public async Task<Sale> HoldAsync(Cart cart, string? label)
     {
-        var user = Session.Require(Permission.SALE_CREATE);
+        var user = Session.Require(Permission.Sales);
         if (cart.IsEmpty) throw new BusinessException("Le ticket est vide.");
         await using var db = await DbAsync();
 
@@ -40,14 +40,14 @@ public sealed partial class SaleService
         // Ticket repris puis remis en attente : l'ancienne prévente disparaît
         // (sinon « Reprendre » puis « Mettre en attente » doublerait le ticket).
         if (cart.HeldSaleId is { } oldId)
-            await db.Sales.Where(x => x.Id == oldId && x.Status == SaleStatus.HOLD).ExecuteDeleteAsync();
+            await db.Sales.Where(x => x.Id == oldId && x.Status == SaleStatus.Hold).ExecuteDeleteAsync();
 
         // A fresh Guid means a resumed and completed ticket never collides with this hold during
         // the duplicate-sale check.
         var sale = new Sale
         {
             Guid = Guid.NewGuid(),
-            Status = SaleStatus.HOLD,
+            Status = SaleStatus.Hold,
             HeldLabel = string.IsNullOrWhiteSpace(label) ? null : label.Trim(),
             CreatedAt = Now,
             UserId = user.Id,
@@ -79,15 +79,15 @@ public sealed partial class SaleService
     {
         await using var db = await DbAsync();
         return await db.Sales.AsNoTracking().Include(x => x.Lines).Include(x => x.User)
-            .Where(x => x.Status == SaleStatus.HOLD).OrderBy(x => x.Id).ToListAsync();
+            .Where(x => x.Status == SaleStatus.Hold).OrderBy(x => x.Id).ToListAsync();
     }
 
     public async Task ResumeAsync(int heldSaleId, Cart cart)
     {
-        Session.Require(Permission.SALE_CREATE);
+        Session.Require(Permission.Sales);
         await using var db = await DbAsync();
         var sale = await db.Sales.AsNoTracking().Include(x => x.Lines)
-            .FirstOrDefaultAsync(x => x.Id == heldSaleId && x.Status == SaleStatus.HOLD)
+            .FirstOrDefaultAsync(x => x.Id == heldSaleId && x.Status == SaleStatus.Hold)
             ?? throw new BusinessException("Ticket en attente introuvable.");
 
         // Products are loaded without checking they are active; availability is checked again only
@@ -122,8 +122,8 @@ public sealed partial class SaleService
     /// <summary>Jette un ticket en attente sans le valider.</summary>
     public async Task DeleteHeldAsync(int heldSaleId)
     {
-        Session.Require(Permission.SALE_CREATE);
+        Session.Require(Permission.Sales);
         await using var db = await DbAsync();
-        await db.Sales.Where(x => x.Id == heldSaleId && x.Status == SaleStatus.HOLD).ExecuteDeleteAsync();
+        await db.Sales.Where(x => x.Id == heldSaleId && x.Status == SaleStatus.Hold).ExecuteDeleteAsync();
     }
 }

@@ -20,10 +20,10 @@ public sealed partial class SaleService
     /// </summary>
     public async Task<List<Sale>> SearchAsync(DateTime from, DateTime to, string? text = null, int? userId = null)
     {
-        Session.Require(Permission.SALE_HISTORY);
+        Session.Require(Permission.Sales);
         await using var db = await DbAsync();
         var q = db.Sales.AsNoTracking().Include(x => x.User).Include(x => x.PaymentMethod).Include(x => x.Customer)
-            .Where(x => x.Status != SaleStatus.HOLD && x.CompletedAt >= from && x.CompletedAt < to);
+            .Where(x => x.Status != SaleStatus.Hold && x.CompletedAt >= from && x.CompletedAt < to);
         if (userId is not null) q = q.Where(x => x.UserId == userId);
         // Search matches the sale number only, not customer or product names.
         if (!string.IsNullOrWhiteSpace(text)) q = q.Where(x => x.Number.Contains(text.Trim()));
@@ -42,7 +42,7 @@ public sealed partial class SaleService
     {
         await using var db = await DbAsync();
         return await db.Sales.AsNoTracking().Include(x => x.Lines)
-            .Where(x => x.Status == SaleStatus.COMPLETED).OrderByDescending(x => x.Id).Take(take).ToListAsync();
+            .Where(x => x.Status == SaleStatus.Completed).OrderByDescending(x => x.Id).Take(take).ToListAsync();
     }
 
     public async Task<List<SaleReturn>> ReturnsForSaleAsync(int saleId)
@@ -55,7 +55,7 @@ public sealed partial class SaleService
     /// <summary>Réimpression : compteur + journal d'audit (feature « réimprimer le ticket »).</summary>
     public async Task<Sale> MarkReprintAsync(int saleId)
     {
-        var user = Session.Require(Permission.SALE_REPRINT);
+        var user = Session.Require(Permission.Sales);
         await using var db = await DbAsync();
         // FirstAsync throws if the sale does not exist, so a reprint of an unknown id fails before
         // any audit entry.
@@ -83,13 +83,13 @@ public sealed partial class SaleService
     // =================================================================
     public async Task<SaleReturn> CancelAsync(int saleId, string reason)
     {
-        var user = Session.Require(Permission.SALE_CANCEL);
+        var user = Session.Require(Permission.ReturnRefund);
         if (string.IsNullOrWhiteSpace(reason)) throw new BusinessException("Le motif d'annulation est obligatoire.");
 
         await using var db = await DbAsync();
         var sale = await db.Sales.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == saleId)
                    ?? throw new BusinessException("Vente introuvable.");
-        if (sale.Status != SaleStatus.COMPLETED)
+        if (sale.Status != SaleStatus.Completed)
             throw new BusinessException("Seule une vente validée peut être annulée.");
 
         // Annulation COMPLÈTE : toutes les lignes restantes, avec restock et remboursement intégral.
@@ -101,7 +101,7 @@ public sealed partial class SaleService
         var method = await db.PaymentMethods.FindAsync(sale.PaymentMethodId);
         // The refund uses the original payment kind, falling back to cash when the method no
         // longer exists.
-        return await ProcessReturnAsync(db, user, sale, new ReturnRequest(saleId, lines, ReturnType.REFUND, reason, method?.Kind ?? PaymentKind.CASH), cancel: true);
+        return await ProcessReturnAsync(db, user, sale, new ReturnRequest(saleId, lines, ReturnType.Refund, reason, method?.Kind ?? PaymentKind.Cash), cancel: true);
     }
 
     // =================================================================
@@ -109,13 +109,13 @@ public sealed partial class SaleService
     // =================================================================
     public async Task<SaleReturn> ReturnAsync(ReturnRequest req)
     {
-        var user = Session.Require(Permission.SALE_RETURN);
+        var user = Session.Require(Permission.ReturnRefund);
         if (string.IsNullOrWhiteSpace(req.Reason)) throw new BusinessException("Le motif du retour est obligatoire.");
 
         await using var db = await DbAsync();
         var sale = await db.Sales.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == req.SaleId)
                    ?? throw new BusinessException("Vente introuvable.");
-        if (sale.Status != SaleStatus.COMPLETED)
+        if (sale.Status != SaleStatus.Completed)
             throw new BusinessException("Retour impossible sur une vente non validée ou annulée.");
 
         return await ProcessReturnAsync(db, user, sale, req, cancel: false);
@@ -133,8 +133,8 @@ public sealed partial class SaleService
         var session = await db.CashSessions.FirstOrDefaultAsync(x => x.ClosedAt == null);
         // No open till is needed for a non-cash refund or an empty cancellation; the return then
         // has no cash session.
-        if (session is null && req.RefundKind == PaymentKind.CASH && lines.Count > 0)
-            throw new BusinessException(req.Type == ReturnType.EXCHANGE
+        if (session is null && req.RefundKind == PaymentKind.Cash && lines.Count > 0)
+            throw new BusinessException(req.Type == ReturnType.Exchange
                 ? "Ouvrez la caisse pour effectuer l'échange."
                 : "Ouvrez la caisse pour effectuer un remboursement en espèces.");
 
@@ -180,8 +180,8 @@ public sealed partial class SaleService
 
         if (cancel)
         {
-            sale.Status = SaleStatus.CANCELLED;
-            sale.CancelledAt = Now;
+            sale.Status = SaleStatus.Cancelled;
+            sale.CancelledAt = ret.CreatedAt;
             sale.CancelledById = user.Id;
             sale.CancelReason = req.Reason.Trim();
         }
@@ -199,7 +199,7 @@ public sealed partial class SaleService
             // item back at today's cost.
             var origCost = sale.Lines.First(x => x.Id == rl.SaleLineId).UnitCost;
             db.ApplyStock(products[rl.ProductId], rl.Quantity,
-                cancel ? StockMovementType.SALE_CANCEL : StockMovementType.RETURN_IN,
+                cancel ? StockMovementType.SaleReversal : StockMovementType.Refund,
                 user.Id, Now, $"{ret.Number} ({sale.Number})", unitCost: origCost, saleId: sale.Id, returnId: ret.Id);
         }
         // Une unité restituée redevient disponible (son lien SaleLineId est effacé).
@@ -208,7 +208,7 @@ public sealed partial class SaleService
         // Only restocked lines free their phone unit; a unit returned without restock stays sold.
         foreach (var u in await db.PhoneUnits.Where(u => restockedUnits.Contains(u.Id)).ToListAsync())
         {
-            u.Status = PhoneStatus.AVAILABLE;
+            u.Status = PhoneStatus.InStock;
             u.SaleLineId = null;
             u.UpdatedAt = Now;
         }

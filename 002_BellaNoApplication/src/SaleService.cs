@@ -22,7 +22,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
     /// </summary>
     public async Task<Sale> CompleteAsync(SaleRequest req)
     {
-        var user = Session.Require(Permission.SALE_CREATE);
+        var user = Session.Require(Permission.Sales);
         if (req.Lines.Count == 0) throw new BusinessException("Le ticket est vide.");
         if (req.Lines.Any(l => l.Quantity <= 0)) throw new BusinessException("Quantité invalide sur le ticket.");
 
@@ -36,7 +36,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
         if (req.Lines.Any(l => l.Discount < 0)) throw new BusinessException("Remise invalide.");
         if (totalDisc > 0)
         {
-            Session.Require(Permission.SALE_DISCOUNT);
+            Session.Require(Permission.PriceChange);
             // The owner has no cap; anyone else is compared on the sum of all line discounts, so
             // splitting a discount across lines gives no way around the limit.
             if (!user.IsOwner && totalDisc > user.MaxDiscount)
@@ -49,7 +49,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
         // Nouvelle tentative d'encaissement du même ticket : la vente déjà enregistrée
         // sous ce Guid est renvoyée telle quelle, sans être comptée une seconde fois.
         var existing = await db.Sales.Include(x => x.Lines).Include(x => x.PaymentMethod).Include(x => x.User)
-            .FirstOrDefaultAsync(x => x.Guid == req.SaleGuid && x.Status != SaleStatus.HOLD);
+            .FirstOrDefaultAsync(x => x.Guid == req.SaleGuid && x.Status != SaleStatus.Hold);
         // The idempotency lookup runs before any session, payment or stock check, so a retried
         // ticket is returned even if the till has since closed.
         if (existing is not null) return existing;
@@ -85,7 +85,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
         var sale = new Sale
         {
             Guid = req.SaleGuid,
-            Status = SaleStatus.COMPLETED,
+            Status = SaleStatus.Completed,
             CreatedAt = Now,
             CompletedAt = Now,
             UserId = user.Id,
@@ -109,16 +109,16 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
             PhoneUnit? unit = null;
             // A line that names a unit is treated as a phone even if the product kind says
             // otherwise, so a unit can never be sold silently as plain stock.
-            if (product.Kind == ProductKind.PHONE || rl.PhoneUnitId is not null)
+            if (product.Kind == ProductKind.Phone || rl.PhoneUnitId is not null)
             {
                 // The unit must belong to the line's product; otherwise a scanned IMEI of a cheap
                 // model could be sold at another product's price.
                 if (rl.PhoneUnitId is null || !units.TryGetValue(rl.PhoneUnitId.Value, out unit)
                     || unit.ProductId != product.Id)
                     throw new BusinessException($"« {product.Name} » : appareil (IMEI) introuvable sur le ticket.");
-                if (unit.Status != PhoneStatus.AVAILABLE)
+                if (unit.Status != PhoneStatus.InStock)
                     throw new BusinessException($"L'appareil {unit.InternalCode} n'est plus disponible " +
-                        $"({(unit.Status == PhoneStatus.SOLD ? "vendu" : "réservé")}).");
+                        $"({(unit.Status == PhoneStatus.Sold ? "vendu" : "réservé")}).");
                 // Quantity is forced to 1 because the unit is marked sold once; a quantity of 2
                 // would take two from stock while only one device changes status.
                 if (rl.Quantity != 1) throw new BusinessException("Un téléphone se vend à l'unité.");
@@ -165,7 +165,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
         sale.TotalCost = Money.Round(sale.Lines.Sum(l => l.Quantity * l.UnitCost));
         // Montant reçu et monnaie (1A.6) : copies propres à la vente, JAMAIS recalculées
         // depuis la caisse — un ajustement de caisse écraserait sinon l'historique.
-        if (payment.Kind == PaymentKind.CASH)
+        if (payment.Kind == PaymentKind.Cash)
         {
             // For example a total of 1400.00 paid with 2000.00 stores AmountReceived 2000.00 and
             // ChangeGiven 600.00; for non-cash methods the amount is taken as exact and no change
@@ -188,7 +188,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
         {
             // A missing or already removed held ticket is ignored, so completing a ticket whose
             // hold was deleted elsewhere still goes through.
-            if (await db.Sales.FirstOrDefaultAsync(x => x.Id == heldId && x.Status == SaleStatus.HOLD) is { } held)
+            if (await db.Sales.FirstOrDefaultAsync(x => x.Id == heldId && x.Status == SaleStatus.Hold) is { } held)
                 db.Sales.Remove(held);
         }
 
@@ -200,12 +200,12 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
         //    Atomique : jamais de vente enregistrée sans impact stock, ni l'inverse.
         foreach (var line in sale.Lines)
             db.ApplyStock(products[line.ProductId], -line.Quantity,
-                StockMovementType.SALE, user.Id, Now, sale.Number,
+                StockMovementType.Sale, user.Id, Now, sale.Number,
                 unitCost: line.UnitCost, saleId: sale.Id);
 
         foreach (var (line, unit) in soldUnits)
         {
-            unit.Status = PhoneStatus.SOLD;
+            unit.Status = PhoneStatus.Sold;
             unit.SaleLineId = line.Id;
             unit.UpdatedAt = Now;
         }

@@ -50,7 +50,7 @@ public sealed class StockLookupService : ServiceBase
     {
         // Purchase history requires the purchase-price permission, not only Purchases, since the
         // lines carry prices.
-        Session.Require(Permission.ViewPurchasePrices);
+        Session.Require(Permission.CostPrices);
         await using var db = await DbAsync();
         return await db.Purchases.AsNoTracking()
             .Include(p => p.Lines)

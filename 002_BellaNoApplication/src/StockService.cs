@@ -6,7 +6,7 @@ namespace BellaNo.Application;
 
 /// <summary>
 /// Stock operations on non-phone products, with history, alerts and valuation; every mutation
-/// requires Permission.StockWrite.
+/// requires Permission.Stock.
 /// </summary>
 public sealed class StockService : ServiceBase
 {
@@ -15,7 +15,7 @@ public sealed class StockService : ServiceBase
 
     public async Task<StockMovement> AdjustAsync(int productId, StockOperation op, decimal quantity, string? reason)
     {
-        var user = Session.Require(Permission.StockWrite);
+        var user = Session.Require(Permission.Stock);
         // Entries alone may omit a reason; whitespace-only text counts as missing.
         if ((op == StockOperation.Exit || op == StockOperation.Correction || op == StockOperation.Inventory) && string.IsNullOrWhiteSpace(reason))
             throw new BusinessException("Le motif est obligatoire.");
@@ -43,7 +43,7 @@ public sealed class StockService : ServiceBase
 
     public async Task<List<StockMovement>> HistoryAsync(int? productId = null, DateTime? from = null, DateTime? to = null, int take = 1000)
     {
-        Session.Require(Permission.StockRead);
+        Session.Require(Permission.Stock);
         await using var db = await DbAsync();
         var q = db.StockMovements.AsNoTracking().Include(m => m.Product).Include(m => m.User).AsQueryable();
         if (productId.HasValue) q = q.Where(m => m.ProductId == productId);

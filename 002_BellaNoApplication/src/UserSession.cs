@@ -21,7 +21,8 @@ public sealed class UserSession
     /// </summary>
     public bool Has(Permission permission) => Current?.Has(permission) == true;
 
-    public void Require(Permission permission, string message)
+    /// <summary>Returns the signed-in user when they hold the permission.</summary>
+    public User Require(Permission permission, string? message = null)
     {
         if (Current == null)
         {
@@ -30,8 +31,10 @@ public sealed class UserSession
 
         if (!Current.Has(permission))
         {
-            throw new PermissionDeniedException(message);
+            throw new PermissionDeniedException(message ?? "Vous n'avez pas le droit d'effectuer cette action.");
         }
+
+        return Current;
     }
 
     public User RequireOwner()

@@ -17,7 +17,7 @@ namespace BellaNo.Desktop.ViewModels;
 /// </summary>
 public sealed record CategoryOption(int? Id, string Label);
 
-[RequiresPermission(Permission.ProductsView)]
+[RequiresPermission(Permission.Products)]
 public sealed partial class ProductsViewModel : ViewModelBase, INavigable
 {
     private readonly ShellViewModel _shell;
@@ -102,7 +102,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
         }
     }
 
-    public bool CanManage => _session.Has(Permission.ProductsManage);
+    public bool CanManage => _session.Has(Permission.Products);
 
     public bool ShowPurchasePrice => _session.Has(Permission.CostPrices);
 

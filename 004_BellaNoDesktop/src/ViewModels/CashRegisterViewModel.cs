@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace BellaNo.Desktop.ViewModels;
 
-[RequiresPermission(Permission.CashManage)]
+[RequiresPermission(Permission.Cash)]
 public sealed partial class CashRegisterViewModel : ViewModelBase, INavigable
 {
     private readonly CashService cash;

@@ -7,7 +7,7 @@ using BellaNo.Domain;
 
 namespace BellaNo.Desktop.ViewModels;
 
-[RequiresPermission(Permission.ProductsManage)]
+[RequiresPermission(Permission.Products)]
 public sealed partial class CategoriesViewModel : ViewModelBase, INavigable
 {
     private readonly ShellViewModel _shell;

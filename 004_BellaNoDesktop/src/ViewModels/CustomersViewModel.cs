@@ -9,7 +9,7 @@ using BellaNo.Domain;
 namespace BellaNo.Desktop.ViewModels;
 
 /// <summary>Annuaire des clients, avec leur historique d'achats.</summary>
-[RequiresPermission(Permission.ManageCustomers)]
+[RequiresPermission(Permission.Clients)]
 public sealed partial class CustomersViewModel : ViewModelBase, INavigable
 {
     private readonly CatalogService _catalog;
@@ -92,7 +92,7 @@ public sealed partial class CustomersViewModel : ViewModelBase, INavigable
             foreach (var s in sales) History.Add(s);
             // Only closed sales count toward the total; for closed sales of 120 and 80 plus an
             // open one of 50, the total is 200.
-            HistoryTotal = sales.Where(s => s.Status == SaleStatus.Closed).Sum(s => s.Total);
+            HistoryTotal = sales.Where(s => s.Status == SaleStatus.Completed).Sum(s => s.Total);
 
             var repairs = await _repairs.CustomerRepairsAsync(c.Id);
             foreach (var r in repairs) Repairs.Add(new RepairRow(r));

@@ -15,7 +15,7 @@ public sealed record EmployeeFilter(int? Id, string Name);
 
 // L'historique des ventes (élément 3). Seul le propriétaire choisit l'employé :
 // un employé n'a même pas la liste déroulante de sélection (02.0033).
-[RequiresPermission(Permission.ManageSales)]
+[RequiresPermission(Permission.Sales)]
 public sealed partial class HistoryViewModel : ViewModelBase, INavigable
 {
     private readonly SaleService sales;

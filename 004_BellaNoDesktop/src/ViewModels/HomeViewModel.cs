@@ -19,14 +19,14 @@ public sealed partial class HomeViewModel : ViewModelBase, INavigable
     /// </summary>
     private static readonly HomeTile[] AllTiles =
     [
-        new("Réparations", "Dépôts, suivi et livraisons", "🔧", "#10B981", "RepairsViewModel", null, Permission.CanSeeRepairs),
-        new("Téléphones", "Neufs et occasion, par IMEI", "📱", "#3B82F6", "PhonesViewModel", null, Permission.CanSeeProducts),
-        new("Accessoires", "Coques, chargeurs, audio…", "🎧", "#EC4899", "ProductsViewModel", ProductKind.Accessory, Permission.CanSeeProducts),
-        new("Pièces détachées", "Écrans, batteries, connecteurs…", "🔋", "#F97316", "ProductsViewModel", ProductKind.Part, Permission.CanSeeProducts),
-        new("Clients", "Achats et réparations", "👥", "#06B6D4", "CustomersViewModel", null, Permission.CanSeeCustomers),
-        new("Achats", "Fournisseurs et réapprovisionnement", "🚚", "#8B5CF6", "PurchasesViewModel", null, Permission.CanSeePurchases),
-        new("Stock", "Mouvements et alertes", "📦", "#64748B", "StockViewModel", null, Permission.CanSeeStock),
-        new("Statistiques", "Ventes, bénéfices, employés", "📊", "#22C55E", "ReportsViewModel", null, Permission.CanSeeReports),
+        new("Réparations", "Dépôts, suivi et livraisons", "🔧", "#10B981", "RepairsViewModel", null, Permission.Repairs),
+        new("Téléphones", "Neufs et occasion, par IMEI", "📱", "#3B82F6", "PhonesViewModel", null, Permission.Products),
+        new("Accessoires", "Coques, chargeurs, audio…", "🎧", "#EC4899", "ProductsViewModel", ProductKind.Accessory, Permission.Products),
+        new("Pièces détachées", "Écrans, batteries, connecteurs…", "🔋", "#F97316", "ProductsViewModel", ProductKind.Part, Permission.Products),
+        new("Clients", "Achats et réparations", "👥", "#06B6D4", "CustomersViewModel", null, Permission.Clients),
+        new("Achats", "Fournisseurs et réapprovisionnement", "🚚", "#8B5CF6", "PurchasesViewModel", null, Permission.Purchases),
+        new("Stock", "Mouvements et alertes", "📦", "#64748B", "StockViewModel", null, Permission.Stock),
+        new("Statistiques", "Ventes, bénéfices, employés", "📊", "#22C55E", "ReportsViewModel", null, Permission.Reports),
     ];
 
     private readonly ShellViewModel _shell;
@@ -49,7 +49,7 @@ public sealed partial class HomeViewModel : ViewModelBase, INavigable
     /// <summary>Tuiles visibles selon les permissions du compte connecté.</summary>
     public ObservableCollection<HomeTile> Tiles { get; } = [];
 
-    public bool CanSeeRepairs => _session.Has(Permission.CanSeeRepairs);
+    public bool CanSeeRepairs => _session.Has(Permission.Repairs);
 
     [ObservableProperty] private int _repairsInProgress;
     [ObservableProperty] private int _repairsToDeliver;
@@ -68,10 +68,10 @@ public sealed partial class HomeViewModel : ViewModelBase, INavigable
 
     public ObservableCollection<Sale> RecentSales { get; } = [];
 
-    public bool CanSell => _session.Has(Permission.CanSell);
-    public bool CanSeeProducts => _session.Has(Permission.CanSeeProducts);
-    public bool CanSeeStock => _session.Has(Permission.CanSeeStock);
-    public bool CanSeeReports => _session.Has(Permission.CanSeeReports);
+    public bool CanSell => _session.Has(Permission.Sales);
+    public bool CanSeeProducts => _session.Has(Permission.Products);
+    public bool CanSeeStock => _session.Has(Permission.Stock);
+    public bool CanSeeReports => _session.Has(Permission.Reports);
     public string RevenueTitle => OwnSalesOnly ? "Mes ventes du jour" : "Ventes du jour";
 
     /// <summary>Recharge le tableau de bord à chaque affichage.</summary>

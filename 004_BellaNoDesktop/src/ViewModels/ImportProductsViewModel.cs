@@ -106,7 +106,7 @@ public sealed partial class ImportProductsViewModel : DialogViewModelBase
     {
         // For example, 10 rows with 7 ready, 2 in error and 1 duplicate give the label "Importer 7
         // produits" and enable import.
-        ReadyCount = Rows.Count(r => r.Status == ImportRowStatus.Ready);
+        ReadyCount = Rows.Count(r => r.Status == ImportRowStatus.Ok);
         ErrorCount = Rows.Count(r => r.Status == ImportRowStatus.Error);
         DuplicateCount = Rows.Count(r => r.Status == ImportRowStatus.Duplicate);
         OnPropertyChanged(nameof(HasRows));

@@ -16,7 +16,7 @@ public static class PhoneLabels
     public static string Status(PhoneStatus s) => s switch { PhoneStatus.InStock => "En stock", PhoneStatus.Reserved => "Réservé", _ => "Vendu" };
 }
 
-[RequiresPermission(Permission.ViewPhones)]
+[RequiresPermission(Permission.Stock)]
 public sealed partial class PhonesViewModel : ViewModelBase, INavigable
 {
     private readonly PhoneService _phones;
@@ -37,8 +37,8 @@ public sealed partial class PhonesViewModel : ViewModelBase, INavigable
     public ObservableCollection<PhoneRow> Items { get; } = [];
     public ObservableCollection<PhoneEvent> History { get; } = [];
 
-    public bool CanManage => _session.Has(Permission.ManagePhones);
-    public bool ShowCost => _session.Has(Permission.ViewCosts);
+    public bool CanManage => _session.Has(Permission.Products);
+    public bool ShowCost => _session.Has(Permission.CostPrices);
     /// <summary>
     /// Sold units can never be reserved or released, even by users who can manage phones.
     /// </summary>

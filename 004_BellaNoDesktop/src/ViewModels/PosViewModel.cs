@@ -11,7 +11,7 @@ using BellaNo.Domain;
 
 namespace BellaNo.Desktop.ViewModels;
 
-[RequiresPermission(Permission.PosUse)]
+[RequiresPermission(Permission.Sales)]
 public sealed partial class PosViewModel : ViewModelBase, INavigable
 {
     private readonly CatalogService _catalog;
@@ -64,8 +64,8 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
 
     public string CashierName => _session.Current?.DisplayName ?? "";
     public bool HasOpenTicket => !Cart.IsEmpty;
-    public bool CanDiscount => _session.Has(Permission.PosDiscount);
-    public bool CanManageCash => _session.Has(Permission.CashManage);
+    public bool CanDiscount => _session.Has(Permission.PriceChange);
+    public bool CanManageCash => _session.Has(Permission.Cash);
 
     public async Task OnNavigatedToAsync(object? parameter)
     {
@@ -89,7 +89,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     private async Task ReloadCacheAsync()
     {
         _byBarcode.Clear();
-        if (!_session.Has(Permission.CatalogView)) return;
+        if (!_session.Has(Permission.Products)) return;
         // The whole catalog is loaded with no limit, so scans can be matched without a database
         // call. A user without CatalogView gets an empty cache, so every scan goes through the
         // remote lookups.
@@ -224,10 +224,10 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
         ScanError($"Code inconnu : {code}");
         // Only users with CatalogManage are offered to create the missing product; everyone else
         // just gets the error sound and message.
-        if (!_session.Has(Permission.CatalogManage)) return;
+        if (!_session.Has(Permission.Products)) return;
         if (!Dialogs.Confirm("Produit inconnu", $"Le code-barres {code} n'existe pas.\nVoulez-vous créer ce produit maintenant ?", "Créer le produit")) return;
         var editor = App.Services.GetRequiredService<ProductEditorViewModel>();
-        await editor.LoadAsync(null, code, ProductKind.Standard); // produit standard
+        await editor.LoadAsync(null, code, ProductKind.Accessory); // produit standard
         if (Dialogs.Show(editor) == true && editor.Saved is not null)
         {
             var product = await _catalog.GetProductAsync(editor.Saved.Id);
@@ -311,7 +311,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     private void EditDiscount(CartLine line)
     {
         var user = _session.Current!;
-        if (!user.Has(Permission.PosDiscount)) { Toasts.Error("Vous n'êtes pas autorisé à accorder des remises."); return; }
+        if (!user.Has(Permission.PriceChange)) { Toasts.Error("Vous n'êtes pas autorisé à accorder des remises."); return; }
         // The owner is capped only by the line's gross amount. Other users are capped by whatever
         // is left of their MaxDiscount after the discounts on the other lines. For example, with a
         // max of 500, 300 already given on other lines and a line gross of 1000, the cap is 200.

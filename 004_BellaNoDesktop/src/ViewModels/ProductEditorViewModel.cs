@@ -38,12 +38,12 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
     public static IReadOnlyList<KeyValuePair<ProductKind, string>> KindOptions { get; } = new KeyValuePair<ProductKind, string>[]
     {
         new(ProductKind.Accessory, "Accessoire"),
-        new(ProductKind.SparePart, "Pièce détachée"),
+        new(ProductKind.Part, "Pièce détachée"),
         new(ProductKind.Phone, "Modèle de téléphone")
     };
 
     public ObservableCollection<string> Qualities { get; } = new();
-    public bool IsSparePart => Kind == ProductKind.SparePart;
+    public bool IsSparePart => Kind == ProductKind.Part;
     public bool IsPhone => Kind == ProductKind.Phone;
     public bool AllowInitialQuantity { get; set; } = true;
 

@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace BellaNo.Desktop.ViewModels;
 
 /// <summary>Liste des achats de stock (factures fournisseurs) enregistrés.</summary>
-[RequiresPermission(Permission.ViewPurchases)]
+[RequiresPermission(Permission.Purchases)]
 public sealed partial class PurchasesViewModel(
     PurchaseService purchases,
     CatalogService catalog,

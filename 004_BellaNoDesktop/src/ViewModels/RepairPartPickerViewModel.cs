@@ -39,7 +39,7 @@ public sealed partial class RepairPartPickerViewModel : DialogViewModelBase
         var all = await _catalog.SearchProductsAsync(null, null, false, int.MaxValue);
         // Services are left out, and spare parts come before other kinds. Within each group, items
         // are sorted by name. Filtering later keeps this order.
-        _all = all.Where(p => p.Kind != ProductKind.Service).OrderBy(p => p.Kind == ProductKind.Sparepart ? 0 : 1).ThenBy(p => p.Name).ToList();
+        _all = all.Where(p => p.Kind != ProductKind.Service).OrderBy(p => p.Kind == ProductKind.Part ? 0 : 1).ThenBy(p => p.Name).ToList();
         Filter();
     }
 

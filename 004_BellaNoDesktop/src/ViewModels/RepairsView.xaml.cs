@@ -8,7 +8,7 @@ namespace BellaNo.Desktop.ViewModels;
 public sealed record RepairRow(Repair Repair)
 {
     public string StatusLabel => BellaNo.Application.RepairLabels.Status(Repair.Status);
-    public bool IsDone => Repair.Status == RepairStatus.TerminateSuccess;
+    public bool IsDone => Repair.Status == RepairStatus.Ready;
     public bool IsClosed => Repair.IsClosed;
     /// <summary>
     /// A repair counts as in progress only while it is neither successfully finished nor closed.

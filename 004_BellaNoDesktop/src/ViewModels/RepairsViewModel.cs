@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace BellaNo.Desktop.ViewModels;
 
-[RequiresPermission(Permission.RepairsView)]
+[RequiresPermission(Permission.Repairs)]
 public sealed partial class RepairsViewModel : ViewModelBase, INavigable
 {
     private readonly RepairService _repairs;
@@ -37,14 +37,14 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigable
     /// total cannot change under an existing payment.
     /// </summary>
     public bool CanEdit => Detail is { IsClosed: false, AmountPaid: 0m };
-    public bool CanPay => Detail is { Status: RepairStatus.Done, Balance: > 0m };
+    public bool CanPay => Detail is { Status: RepairStatus.Ready, Balance: > 0m };
     /// <summary>
     /// Delivery needs a finished job that is fully paid; a zero total therefore counts as paid.
     /// </summary>
-    public bool CanDeliver => Detail is { Status: RepairStatus.Done, Balance: <= 0m };
+    public bool CanDeliver => Detail is { Status: RepairStatus.Ready, Balance: <= 0m };
     public bool IsOpenDetail => Detail is not null && !Detail.IsClosed;
     public string DetailStatus => Detail is null ? "" : RepairLabels.Status(Detail.Status);
-    public bool ShowCost => _session.Has(Permission.ReportsView);
+    public bool ShowCost => _session.Has(Permission.CostPrices);
 
     public async Task OnNavigatedToAsync(object? parameter)
     {
@@ -75,7 +75,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigable
         // flag.
         RepairStatus? status = StatusFilter switch
         {
-            "Done" => RepairStatus.Done,
+            "Done" => RepairStatus.Ready,
             "Delivered" => RepairStatus.Delivered,
             "Cancelled" => RepairStatus.Cancelled,
             _ => null,
@@ -176,7 +176,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigable
     {
         if (Detail is not { } d || !Enum.TryParse<RepairStatus>(status, out var target)) return;
         // A zero total is allowed for Done, but only after confirmation.
-        if (target == RepairStatus.Done && d.Total <= 0m
+        if (target == RepairStatus.Ready && d.Total <= 0m
             && !Dialogs.Confirm("Montant non renseigné", "Aucun montant (main-d'œuvre ou pièces) n'est saisi. Marquer quand même comme terminé ?",
                 "Terminer", destructive: false))
             return;

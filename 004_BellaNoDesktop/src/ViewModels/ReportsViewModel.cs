@@ -7,7 +7,7 @@ using BellaNo.Domain;
 namespace BellaNo.Desktop.ViewModels;
 
 /// <summary>Rapports des ventes.</summary>
-[RequiresPermission(Permission.ReportsSales)]
+[RequiresPermission(Permission.Reports)]
 public sealed partial class ReportsViewModel : ViewModelBase, INavigable
 {
     private static readonly System.Globalization.CultureInfo Fr = System.Globalization.CultureInfo.GetCultureInfo("fr-FR");
@@ -24,7 +24,7 @@ public sealed partial class ReportsViewModel : ViewModelBase, INavigable
     }
 
     [ObservableProperty]
-    private PeriodKind _kind = PeriodKind.ThisMonth;
+    private PeriodKind _kind = PeriodKind.Month;
 
     /// <summary>Plage personnalisée.</summary>
     [ObservableProperty] private DateTime? _customFrom;

@@ -41,13 +41,13 @@ public sealed partial class SaleDetailViewModel : DialogViewModelBase
     private Sale? _sale;
 
     public bool IsCompleted => Sale?.Status == SaleStatus.Completed;
-    public bool CanReprint => _session.Has(Permission.ReprintReceipt);
-    public bool CanCancel => IsCompleted && _session.Has(Permission.CancelSale);
+    public bool CanReprint => _session.Has(Permission.Sales);
+    public bool CanCancel => IsCompleted && _session.Has(Permission.ReturnRefund);
     /// <summary>
     /// Only evaluated when IsCompleted is true, so Sale is non-null here; offered only while at
     /// least one line still has quantity not yet returned.
     /// </summary>
-    public bool CanReturn => IsCompleted && _session.Has(Permission.ReturnItems) && Sale!.Lines.Any(l => l.Quantity > l.ReturnedQuantity);
+    public bool CanReturn => IsCompleted && _session.Has(Permission.ReturnRefund) && Sale!.Lines.Any(l => l.Quantity > l.ReturnedQuantity);
 
     public async Task LoadAsync(int saleId)
     {

@@ -51,19 +51,19 @@ public sealed partial class ShellViewModel : ViewModelBase
     private static readonly NavEntry[] AllEntries =
     [
         new("Accueil", "\uE80F", "HomeViewModel", null),
-        new("Nouvelle vente", "\uE7BF", "PosViewModel", Permission.Sell),
+        new("Nouvelle vente", "\uE7BF", "PosViewModel", Permission.Sales),
         new("Réparations", "\uE90F", "RepairsViewModel", Permission.Repairs),
         new("Téléphones", "\uE8EA", "PhonesViewModel", Permission.Stock),
         new("Accessoires", "\uE7B8", "ProductsViewModel", Permission.Stock, ProductKind.Accessory),
-        new("Pièces détachées", "\uE90F", "ProductsViewModel", Permission.Stock, ProductKind.Spare),
-        new("Stock", "\uE8F1", "StockViewModel", Permission.StockSee),
+        new("Pièces détachées", "\uE90F", "ProductsViewModel", Permission.Stock, ProductKind.Part),
+        new("Stock", "\uE8F1", "StockViewModel", Permission.Stock),
         new("Achats", "\uE719", "PurchasesViewModel", Permission.Purchases),
-        new("Fournisseurs", "\uE806", "SuppliersViewModel", Permission.Suppliers),
-        new("Clients", "\uE716", "CustomersViewModel", Permission.Customers),
+        new("Fournisseurs", "\uE806", "SuppliersViewModel", Permission.Purchases),
+        new("Clients", "\uE716", "CustomersViewModel", Permission.Clients),
         new("Statistiques", "\uE9D2", "ReportsViewModel", Permission.Reports),
         new("Profils", "\uE77B", "EmployeesViewModel", null), // propriétaire uniquement (testé en plus)
-        new("Historique des ventes", "\uE81C", "HistoryViewModel", Permission.History),
-        new("Caisse", "\uE8C7", "CashRegisterViewModel", Permission.Cashbox),
+        new("Historique des ventes", "\uE81C", "HistoryViewModel", Permission.Sales),
+        new("Caisse", "\uE8C7", "CashRegisterViewModel", Permission.Cash),
         new("Paramètres", "\uE713", "SettingsViewModel", Permission.Settings),
     ];
 

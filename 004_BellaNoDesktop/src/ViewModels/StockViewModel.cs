@@ -61,9 +61,9 @@ public sealed partial class StockViewModel : ViewModelBase, INavigable
     private int _expiryDays = 30;
 
     /// <summary>Valeurs monétaires du stock visibles (coût caché sinon).</summary>
-    public bool ShowCost => _session.Has(Permission.CostPrice);
+    public bool ShowCost => _session.Has(Permission.CostPrices);
     /// <summary>Modifier produit / mouvement / ajustement d'inventaire.</summary>
-    public bool CanEdit => _session.Has(Permission.ManageProducts);
+    public bool CanEdit => _session.Has(Permission.Stock);
 
     /// <summary>
     /// CanMove depends on the search, filter and selection, so each change must notify it.

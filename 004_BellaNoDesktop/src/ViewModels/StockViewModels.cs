@@ -29,8 +29,8 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
 
     public override string Title => Operation switch
     {
-        StockOperation.In => "Entrée de stock",
-        StockOperation.Out => "Sortie de stock",
+        StockOperation.Entry => "Entrée de stock",
+        StockOperation.Exit => "Sortie de stock",
         StockOperation.Correction => "Correction de stock",
         _ => "Inventaire"
     };
@@ -38,12 +38,12 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
     public override double DialogWidth => 500;
     public string ProductName => _product.Name;
     public decimal CurrentQuantity => _product.Quantity;
-    public bool ReasonRequired => Operation != StockOperation.In;
+    public bool ReasonRequired => Operation != StockOperation.Entry;
 
     public string QuantityLabel => Operation switch
     {
-        StockOperation.In => "Quantité ajoutée",
-        StockOperation.Out => "Quantité retirée",
+        StockOperation.Entry => "Quantité ajoutée",
+        StockOperation.Exit => "Quantité retirée",
         StockOperation.Correction => "Variation (+ ou −, ex. -2)",
         _ => "Quantité comptée"
     };
@@ -67,8 +67,8 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
     /// <summary>Stock résultant de l'opération, affiché en aperçu (nul tant que la saisie est invalide).</summary>
     public decimal? NewQuantity => TryQuantity(out var q) ? Operation switch
     {
-        StockOperation.In => CurrentQuantity + q,
-        StockOperation.Out => CurrentQuantity - q,
+        StockOperation.Entry => CurrentQuantity + q,
+        StockOperation.Exit => CurrentQuantity - q,
         StockOperation.Correction => CurrentQuantity + q,
         _ => q  // inventaire : quantité comptée
     } : null;
@@ -130,11 +130,11 @@ public sealed record MovementRow(StockMovement M)
         StockMovementType.Purchase => "Achat",
         StockMovementType.In => "Entrée",
         StockMovementType.Out => "Sortie",
-        StockMovementType.Correction => "Correction",
+        StockMovementType.Adjustment => "Correction",
         StockMovementType.Inventory => "Inventaire",
-        StockMovementType.Initial => "Stock initial",
-        StockMovementType.RepairConsume => "Pièce utilisée (réparation)",
-        StockMovementType.RepairReturn => "Pièce remise en stock (réparation)",
+        StockMovementType.InitialStock => "Stock initial",
+        StockMovementType.RepairUse => "Pièce utilisée (réparation)",
+        StockMovementType.ReturnToStock => "Pièce remise en stock (réparation)",
         _ => M.Type.ToString()
     };
 }

@@ -8,7 +8,7 @@ using BellaNo.Domain;
 
 namespace BellaNo.Desktop.ViewModels;
 
-[RequiresPermission(Permission.ManageUsers)]
+[RequiresPermission(Permission.Purchases)]
 public sealed partial class SuppliersViewModel : ViewModelBase, INavigable
 {
     private readonly CatalogService _catalog;
