@@ -52,7 +52,7 @@ public sealed class DialogService
     public decimal? PromptNumber(string title, string message, string label, decimal? initial = null)
     {
         // Format "0.##" keeps at most two decimals: 12.50 shows as 12.5, 3.456 as 3.46.
-        var vm = new PromptDialogViewModel(title, message, label, initial?.ToString("0.##") ?? "")
+        var vm = new PromptDialogViewModel(title, message, label, initial?.ToString("0.##") ?? "", true, false)
         { Numeric = true };
         return Show(vm) == true ? vm.Number : null;
     }

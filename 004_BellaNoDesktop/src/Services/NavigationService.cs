@@ -8,12 +8,3 @@ public interface INavigable
     /// </summary>
     Task OnNavigatedToAsync(object? parameter);
 }
-
-/// <summary>Gravité des retours utilisateur (toasts et dialogues).</summary>
-public enum ToastKind
-{
-    Info,
-    Success,
-    Warning,
-    Error
-}

@@ -32,6 +32,7 @@ public sealed partial class CashCloseViewModel(CashService cash) : DialogViewMod
     /// </summary>
     private decimal? Counted => ImportService.TryParseDecimal(CountedText, out var v) && v >= 0 ? v : null;
     public decimal? Difference => Counted is { } c ? c - Expected : null;
+    public bool HasCounted => Counted is not null;
     /// <summary>
     /// Null Difference matches neither pattern, so both flags stay false until a valid amount is
     /// entered.
@@ -64,7 +65,7 @@ public sealed partial class CashCloseViewModel(CashService cash) : DialogViewMod
                 $"Montant théorique : {Money.Format(Expected, Currency)}\n" +
                 $"Montant compté : {Money.Format(counted, Currency)}\n" +
                 $"Écart : {Money.Format(counted - Expected, Currency)}\n\n" +
-                "La clôture est définitive. Continuer ?", "Clôturer", primaryDanger: false)) return;
+                "La clôture est définitive. Continuer ?", "Clôturer", danger: false)) return;
         // On a BusinessException the dialog stays open with the message shown and Closed is left
         // unset.
         try { Closed = await cash.CloseAsync(counted, Notes); }

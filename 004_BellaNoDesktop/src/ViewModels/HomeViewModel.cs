@@ -8,9 +8,6 @@ using BellaNo.Domain;
 
 namespace BellaNo.Desktop.ViewModels;
 
-/// <summary>Tuiles de la page d'accueil avec la permission requise pour les afficher.</summary>
-public sealed record HomeTile(string Title, string Subtitle, string Icon, string Accent, string ViewModel, object? Parameter = null, Permission? Permission = null);
-
 /// <summary>Accueil tableau de bord mobile : chiffres du jour, accès rapides, indicateurs.</summary>
 public sealed partial class HomeViewModel : ViewModelBase, INavigable
 {
@@ -72,6 +69,7 @@ public sealed partial class HomeViewModel : ViewModelBase, INavigable
     public bool CanSeeProducts => _session.Has(Permission.Products);
     public bool CanSeeStock => _session.Has(Permission.Stock);
     public bool CanSeeReports => _session.Has(Permission.Reports);
+    public bool ShowProfit => TodayProfit is not null;
     public string RevenueTitle => OwnSalesOnly ? "Mes ventes du jour" : "Ventes du jour";
 
     /// <summary>Recharge le tableau de bord à chaque affichage.</summary>

@@ -96,7 +96,7 @@ public sealed partial class HeldSalesViewModel : DialogViewModelBase
     [RelayCommand]
     private async Task DeleteAsync(Sale sale)
     {
-        if (!Dialogs.Confirm("Supprimer le ticket", "Supprimer définitivement ce ticket en attente ? (aucune vente n'a été enregistrée)", "Supprimer", destructive: true)) return;
+        if (!Dialogs.Confirm("Supprimer le ticket", "Supprimer définitivement ce ticket en attente ? (aucune vente n'a été enregistrée)", "Supprimer", danger: true)) return;
         // The row is removed only after the delete call returns, so a failed delete leaves the
         // list unchanged.
         await RunAsync(async () => { await _sales.DeleteHeldAsync(sale.Id); Items.Remove(sale); });

@@ -105,7 +105,7 @@ public sealed partial class PhonesViewModel : ViewModelBase, INavigable
     {
         if (!CanManage) return;
         var vm = App.Services.GetRequiredService<PhoneEditorViewModel>();
-        if (!await RunAsync(() => vm.LoadAsync())) return;
+        if (!await RunAsync(() => vm.LoadAsync(null))) return;
         // Reload only when the dialog was confirmed, and select the id the editor saved.
         if (Dialogs.Show(vm) == true) await RunAsync(() => ReloadAsync(vm.SavedId));
     }

@@ -93,7 +93,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
         // The whole catalog is loaded with no limit, so scans can be matched without a database
         // call. A user without CatalogView gets an empty cache, so every scan goes through the
         // remote lookups.
-        foreach (var p in await _catalog.SearchProductsAsync(null, limit: int.MaxValue))
+        foreach (var p in await _catalog.SearchProductsAsync(null, take: int.MaxValue))
             foreach (var b in p.Barcodes) _byBarcode[b.Code] = (p, b.PackQuantity);
     }
 
@@ -252,7 +252,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
         if (text.Trim().Length < 2) { SearchResults.Clear(); return; }
         try
         {
-            var results = await _catalog.SearchProductsAsync(text, limit: 12);
+            var results = await _catalog.SearchProductsAsync(text, take: 12);
             // Search is fire-and-forget on each keystroke. If the text changed while this query
             // was running, its results are discarded so an older query cannot overwrite a newer
             // one.

@@ -78,7 +78,7 @@ public sealed partial class PurchasesViewModel(
         if (!Dialogs.Confirm("Supprimer l'achat",
             $"Supprimer définitivement l'achat {p.Number} ({Money.Format(p.Total, "DA")}) ?\n\n" +
             "Les quantités de cette facture seront retirées du stock.",
-            "Supprimer", destructive: true)) return;
+            "Supprimer", danger: true)) return;
         // The list is reloaded only after a successful delete, so the removed invoice and the new
         // total appear together.
         if (await RunAsync(() => _admin.DeletePurchaseAsync(p.Id), $"Achat {p.Number} supprimé, stock corrigé."))
@@ -94,7 +94,7 @@ public sealed partial class PurchasesViewModel(
     {
         Suppliers.Clear();
         Suppliers.Add(AllSuppliers);
-        foreach (Supplier s in await _catalog.ListSuppliersAsync(activeOnly: true)) Suppliers.Add(s);
+        foreach (Supplier s in await _catalog.ListSuppliersAsync(includeInactive: false)) Suppliers.Add(s);
         // Suppress the filter's change handler while the default supplier is set, so the list
         // loads once, by the call below, rather than twice.
         _ready = false;

@@ -80,7 +80,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigable
             "Cancelled" => RepairStatus.Cancelled,
             _ => null,
         };
-        var found = await _repairs.SearchAsync(SearchText, status, open: StatusFilter == "Open");
+        var found = await _repairs.SearchAsync(SearchText, status, openOnly: StatusFilter == "Open");
         // Stale result: a later reload has started since this one, so its items and selection win.
         if (seq != _seq) return;
         // An explicit id (a just-created or just-changed dossier) wins over the current selection,
@@ -152,9 +152,9 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigable
         StatusFilter = "Open";
         await RunAsync(() => ReloadAsync(created.Id));
         if (Dialogs.Confirm("Dossier enregistré", $"Numéro de suivi : {created.Number}\n\nImprimer le bon de dépôt et l'étiquette de l'appareil ?",
-                "Imprimer", destructive: false))
+                "Imprimer", danger: false))
         {
-            await _printer.PrintSummaryAsync("BON DE DÉPÔT — RÉPARATION", RepairDocuments.Deposit(created), fiscal: true);
+            await _printer.PrintSummaryAsync("BON DE DÉPÔT — RÉPARATION", RepairDocuments.Deposit(created), preview: true);
             await PrintDeviceLabelAsync(created);
         }
     }
@@ -178,7 +178,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigable
         // A zero total is allowed for Done, but only after confirmation.
         if (target == RepairStatus.Ready && d.Total <= 0m
             && !Dialogs.Confirm("Montant non renseigné", "Aucun montant (main-d'œuvre ou pièces) n'est saisi. Marquer quand même comme terminé ?",
-                "Terminer", destructive: false))
+                "Terminer", danger: false))
             return;
         if (await RunAsync(() => _repairs.SetStatusAsync(d.Id, target), $"Statut : {RepairLabels.Status(target)}."))
         {
@@ -206,7 +206,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigable
     {
         if (Detail is not { } d || part is null || !CanEdit) return;
         if (!Dialogs.Confirm("Retirer la pièce", $"Retirer « {part.ProductName} » ? Elle sera remise en stock.",
-                "Retirer", destructive: true)) return;
+                "Retirer", danger: true)) return;
         if (await RunAsync(() => _repairs.RemovePartAsync(d.Id, part.Id), "Pièce retirée et remise en stock."))
         {
             await RunAsync(AfterChangeAsync);
@@ -243,7 +243,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigable
     {
         if (Detail is not { } d || !CanDeliver) return;
         if (!Dialogs.Confirm("Livrer l'appareil", $"Remettre l'appareil {d.Brand} {d.Model} à {d.CustomerName} et archiver le dossier {d.Number} ?",
-                "Livrer", destructive: false)) return;
+                "Livrer", danger: false)) return;
         if (!await RunAsync(() => _repairs.DeliverAsync(d.Id), "Appareil livré, dossier archivé.")) return;
         // The list is reloaded before printing; the dossier is read again so the final ticket
         // shows its delivered state rather than the pre-delivery snapshot in d.
@@ -251,7 +251,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigable
         // A null result skips the ticket without an error.
         if (await _repairs.GetAsync(d.Id) is { } done)
         {
-            await _printer.PrintSummaryAsync("TICKET DE RÉPARATION", RepairDocuments.Final(done), fiscal: true);
+            await _printer.PrintSummaryAsync("TICKET DE RÉPARATION", RepairDocuments.Final(done), preview: true);
         }
     }
 
@@ -281,7 +281,7 @@ public sealed partial class RepairsViewModel : ViewModelBase, INavigable
         var (title, rows) = document == "Final"
             ? ("TICKET DE RÉPARATION", RepairDocuments.Final(d))
             : ("BON DE DÉPÔT — RÉPARATION", RepairDocuments.Deposit(d));
-        await _printer.PrintSummaryAsync(title, rows, fiscal: true);
+        await _printer.PrintSummaryAsync(title, rows, preview: true);
     }
 
     private Task<bool> PrintDeviceLabelAsync(Repair r)

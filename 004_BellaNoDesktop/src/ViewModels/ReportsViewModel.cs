@@ -110,6 +110,24 @@ public sealed partial class ReportsViewModel : ViewModelBase, INavigable
         }, "Rapport exporté.");
     }
 
+    /// <summary>Les tableaux de l'écran (plus vendus, moins vendus, employés), pour l'export.</summary>
+    private static List<ExportService.Section> Sections(SalesReport r)
+    {
+        var profit = r.GrossProfit is not null;
+        ExportService.Section Products(string title, IReadOnlyList<ProductStat> stats) => new(title,
+            profit ? ["Produit", "Quantité", "Chiffre d'affaires", "Bénéfice"] : ["Produit", "Quantité", "Chiffre d'affaires"],
+            stats.Select(p => (IReadOnlyList<object?>)(profit
+                ? [p.Name, p.Quantity, p.Revenue, p.Profit]
+                : [p.Name, p.Quantity, p.Revenue])).ToList());
+        return
+        [
+            Products("Produits les plus vendus", r.TopProducts),
+            Products("Produits les moins vendus", r.LeastSold),
+            new("Employés", ["Employé", "Ventes", "Chiffre d'affaires", "Annulations", "Retours"],
+                r.Employees.Select(e => (IReadOnlyList<object?>)[e.Name, e.SalesCount, e.Revenue, e.Cancellations, e.Returns]).ToList()),
+        ];
+    }
+
     /// <summary>Les chiffres du haut de l'écran, à plat pour l'export.</summary>
     private static List<(string, string)> Summary(SalesReport r)
     {

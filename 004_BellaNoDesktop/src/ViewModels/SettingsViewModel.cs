@@ -66,7 +66,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigable
         var confirm = Dialogs.Prompt(
             "Confirmation finale",
             "Pour confirmer, tapez le mot SUPPRIMER en majuscules.",
-            title: "Confirmation");
+            label: "Confirmation");
         if (confirm is null)
         {
             return;
@@ -588,7 +588,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigable
         // After a restore the process restarts itself: a new instance is started from the same
         // executable, then this one shuts down so the restored database is opened fresh.
         Process.Start(Environment.ProcessPath!);
-        Application.Current.Shutdown();
+        System.Windows.Application.Current.Shutdown();
     }
 
     [RelayCommand]

@@ -64,6 +64,7 @@ public sealed partial class StockViewModel : ViewModelBase, INavigable
     public bool ShowCost => _session.Has(Permission.CostPrices);
     /// <summary>Modifier produit / mouvement / ajustement d'inventaire.</summary>
     public bool CanEdit => _session.Has(Permission.Stock);
+    public bool CanMove => CanEdit && Selected is not null;
 
     /// <summary>
     /// CanMove depends on the search, filter and selection, so each change must notify it.

@@ -2,7 +2,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BellaNo.Application;
-using BellaNo.Application.DTOs;
 using BellaNo.Domain;
 using BellaNo.Infrastructure;
 
@@ -73,6 +72,8 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
         _ => q  // inventaire : quantité comptée
     } : null;
 
+    public bool HasPreview => NewQuantity is not null;
+
     [ObservableProperty] private string _quantityText;
     [ObservableProperty] private string _reason;
     [ObservableProperty] private string? _error;
@@ -80,8 +81,6 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
     partial void OnQuantityTextChanged(string value)
     {
         OnPropertyChanged(nameof(NewQuantity));
-        // "HasPreview" is raised by name only; a view binding to it stays stale unless the
-        // property exists under exactly that name.
         OnPropertyChanged("HasPreview"); // masque l'aperçu si la saisie est invalide
     }
 
