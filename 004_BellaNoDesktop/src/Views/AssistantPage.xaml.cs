@@ -1,17 +1,24 @@
+using System.Windows;
 using System.Windows.Controls;
 using BellaNo.Desktop.ViewModels;
 
 namespace BellaNo.Desktop.Views;
 
-public partial class AssistantPage : Page
+/// <summary>The first-run assistant; its data context is the <see cref="SetupViewModel"/> shown by its template.</summary>
+public partial class AssistantPage : UserControl
 {
-    /// <summary>
-    /// The view model is injected by the container; the data context is set before the markup
-    /// loads, so bindings resolve on first pass.
-    /// </summary>
-    public AssistantPage(AssistantViewModel viewModel)
+    public AssistantPage()
     {
-        DataContext = viewModel;
         InitializeComponent();
+    }
+
+    /// <summary>A password box cannot be bound, so each change is copied into the view model.</summary>
+    private void OnPasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is SetupViewModel vm)
+        {
+            vm.Password = PasswordBox.Password;
+            vm.Confirm = ConfirmBox.Password;
+        }
     }
 }
