@@ -34,13 +34,13 @@ public sealed class Shop : IDisposable
     }
 
     /// <summary>An initialised shop whose owner is signed in (unless <paramref name="signIn"/> is false).</summary>
-    public static async Task<Shop> OpenAsync(bool signIn = true, string? root = null)
+    public static async Task<Shop> OpenAsync(bool signIn = true, string? root = null, bool withOwner = true)
     {
         var shop = new Shop(root);
         await shop.Get<DatabaseInitializer>().InitializeAsync();
         var auth = shop.Get<AuthService>();
-        if (!await auth.HasOwnerAsync()) await auth.CreateOwnerAsync("patron", "Le patron", OwnerPassword);
-        if (signIn) await auth.LoginAsync("patron", OwnerPassword);
+        if (withOwner && !await auth.HasOwnerAsync()) await auth.CreateOwnerAsync("patron", "Le patron", OwnerPassword);
+        if (withOwner && signIn) await auth.LoginAsync("patron", OwnerPassword);
         return shop;
     }
 
