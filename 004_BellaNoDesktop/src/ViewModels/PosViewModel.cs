@@ -370,7 +370,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
             var saved = await _sales.GetAsync(sale.Id);
             // A receipt is marked printed only when the printer reports success. A failed print
             // leaves the sale recorded but not marked.
-            var printed = saved is not null && await _printer.PrintReceiptAsync(Receipt.From(saved, shop));
+            var printed = saved is not null && await _printer.PrintReceiptAsync(Receipt.From(saved, shop), automatic: true);
             if (printed) await _sales.MarkPrintedAsync(sale.Id);
         }
         FocusScanRequested?.Invoke();
