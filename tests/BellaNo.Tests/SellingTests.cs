@@ -97,6 +97,7 @@ public class SellingTests
         await Assert.ThrowsAsync<BusinessException>(() => sales.ReturnAsync(over));
 
         shop.Clock.Now = shop.Clock.Now.AddMinutes(5);
+        shop.Clock.Step = TimeSpan.FromMilliseconds(1);
         var cancel = await sales.CancelAsync(sale.Id, "erreur de caisse");
         Assert.Equal(200m, cancel.RefundAmount);
         Assert.Equal(10m, (await shop.Get<CatalogService>().GetProductAsync(product.Id))!.Quantity);

@@ -11,7 +11,9 @@ namespace BellaNo.Tests;
 public sealed class TestClock(DateTimeOffset now) : TimeProvider
 {
     public DateTimeOffset Now { get; set; } = now;
-    public override DateTimeOffset GetUtcNow() => Now;
+    /// <summary>How far each reading moves the clock on, as a real clock does between two reads.</summary>
+    public TimeSpan Step { get; set; }
+    public override DateTimeOffset GetUtcNow() => Now += Step;
     public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
 }
 
