@@ -310,9 +310,9 @@ public sealed class CatalogService : ServiceBase
         p.Kind = i.Kind;
         p.Color = string.IsNullOrWhiteSpace(i.Color) ? null : i.Color.Trim();
         p.CompatibleModels = string.IsNullOrWhiteSpace(i.CompatibleModels) ? null : i.CompatibleModels.Trim();
-        // Quality is kept only for accessories; for any other kind it is cleared, even if text was
-        // entered.
-        p.Quality = i.Kind == ProductKind.Accessory && !string.IsNullOrWhiteSpace(i.Quality)
+        // Quality is kept only for spare parts, whose editor offers the qualities of the settings;
+        // for any other kind it is cleared, even if text was entered.
+        p.Quality = i.Kind == ProductKind.Part && !string.IsNullOrWhiteSpace(i.Quality)
             ? i.Quality.Trim() : null;
         p.Reference = string.IsNullOrWhiteSpace(i.Reference) ? null : i.Reference.Trim();
         p.CategoryId = i.CategoryId;
