@@ -1,16 +1,14 @@
 using System.Windows.Controls;
-using BellaNo.Desktop.ViewModels;
 
 namespace BellaNo.Desktop.Views;
 
-public partial class SuppliersPage : Page
+public partial class SuppliersPage : UserControl
 {
     /// <summary>
-    /// The view model is injected; bindings attach once the data context is set.
+    /// The data context is the <see cref="ViewModels.SuppliersViewModel"/> shown by its template.
     /// </summary>
-    public SuppliersPage(SuppliersViewModel viewModel)
+    public SuppliersPage()
     {
         InitializeComponent();
-        DataContext = viewModel;
     }
 }
