@@ -1,17 +1,17 @@
 using System.Windows;
 using System.Windows.Controls;
-using BellaNo.Desktop.Services;
 using BellaNo.Desktop.ViewModels;
-using BellaNo.Domain;
 
 namespace BellaNo.Desktop.Views;
 
-public partial class SettingsPage : Page
+public partial class SettingsPage : UserControl
 {
-    public SettingsPage(SettingsViewModel viewModel)
+    /// <summary>
+    /// The data context is the <see cref="SettingsViewModel"/> shown by its template.
+    /// </summary>
+    public SettingsPage()
     {
         InitializeComponent();
-        DataContext = viewModel;
     }
 
     /// <summary>
@@ -21,6 +21,10 @@ public partial class SettingsPage : Page
     {
         // The type check makes this a no-op until the page's view model is attached.
         if (DataContext is SettingsViewModel vm)
-            vm.TicketPassword = PasswordBox.Password;
+        {
+            vm.CurrentPassword = PasswordBox.Password;
+            vm.NewPassword = NewPasswordBox.Password;
+            vm.ConfirmPassword = ConfirmPasswordBox.Password;
+        }
     }
 }

@@ -1,16 +1,14 @@
 using System.Windows.Controls;
-using BellaNo.Desktop.ViewModels;
 
 namespace BellaNo.Desktop.Views;
 
-public partial class UsersPage : Page
+public partial class UsersPage : UserControl
 {
     /// <summary>
-    /// The view model is injected; bindings attach once the data context is set.
+    /// The data context is the <see cref="ViewModels.EmployeesViewModel"/> shown by its template.
     /// </summary>
-    public UsersPage(UsersViewModel viewModel)
+    public UsersPage()
     {
         InitializeComponent();
-        DataContext = viewModel;
     }
 }
