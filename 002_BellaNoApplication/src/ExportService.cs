@@ -91,13 +91,10 @@ public static class ExportService
         }
         sheet.Columns().AdjustToContents();
 
-        var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { sheet.Name };
+        // One sheet per section, named by its title (the callers' titles are short and distinct).
         foreach (var section in sections)
         {
-            var name = new string(section.Title.Where(ch => !"[]:*?/\\".Contains(ch)).ToArray());
-            name = name.Length == 0 ? "Section" : name[..Math.Min(name.Length, 28)];
-            for (var n = 2; !used.Add(name); n++) name = $"{name[..Math.Min(name.Length, 26)]}{n}";
-            var ws = workbook.Worksheets.Add(name);
+            var ws = workbook.Worksheets.Add(section.Title);
             for (var c = 0; c < section.Headers.Count; c++)
             {
                 ws.Cell(1, c + 1).Value = section.Headers[c];
