@@ -59,10 +59,10 @@ public sealed class CashService : ServiceBase
             .Include(x => x.OpenedBy).Include(x => x.ClosedBy).Include(x => x.ExpensesList)
             .FirstAsync(x => x.Id == sessionId);
 
-        // Cancelled sales are excluded, so cancelling a sale after payment lowers the session's
-        // totals.
+        // Cancelled sales stay in the session that took them: their refund comes off in the
+        // session that paid it back, as a return below. Only completed sales are counted.
         List<Sale> sales = await db.Sales.AsNoTracking().Include(x => x.PaymentMethod)
-            .Where(x => x.CashSessionId == sessionId && x.Status != SaleStatus.Cancelled).ToListAsync();
+            .Where(x => x.CashSessionId == sessionId).ToListAsync();
         // Only returns paid back in cash reduce the drawer; card and other refunds are left out of
         // the total.
         List<decimal> refunds = await db.SaleReturns.AsNoTracking()
@@ -82,7 +82,7 @@ public sealed class CashService : ServiceBase
         decimal other = byKind(PaymentKind.Other, sales, repairs);
         decimal refund = refunds.Sum();
         decimal expenses = cs.ExpensesList.Sum(e => e.Amount);
-        return new CashSummary(cs, cash, card, other, refund, expenses, sales.Count);
+        return new CashSummary(cs, cash, card, other, refund, expenses, sales.Count(x => x.Status == SaleStatus.Completed));
     }
 
     /// <summary>Clôture la caisse : fige les totaux et l'écart constaté.</summary>

@@ -109,7 +109,7 @@ public class SellingTests
     }
 
     [Fact]
-    public async Task Closing_the_till_counts_cash_sales_card_sales_cash_refunds_and_expenses()
+    public async Task Closing_the_till_counts_cash_sales_card_sales_cash_refunds_expenses_and_a_cancelled_sale_once()
     {
         using var shop = await OpenTillAsync(openingFloat: 1000);
         var sales = shop.Get<SaleService>();
@@ -124,10 +124,13 @@ public class SellingTests
         await sales.ReturnAsync(new ReturnRequest(cashSale.Id, [new ReturnRequestLine(cashSale.Lines[0].Id, 1, true)], ReturnType.Refund, "retour", PaymentKind.Cash));
         await sales.ReturnAsync(new ReturnRequest(cardSale.Id, [new ReturnRequestLine(cardSale.Lines[0].Id, 1, true)], ReturnType.Refund, "retour", PaymentKind.Card));
         await cash.AddExpenseAsync(50, "café");
+        cart = new Cart();
+        cart.Add(product, 1);
+        await sales.CancelAsync((await SellAsync(shop, cart, PaymentKind.Cash, 200)).Id, "erreur");
 
         var closed = await cash.CloseAsync(1100, "fin de journée");
 
-        Assert.Equal((400m, 200m, 200m, 50m, 2), (closed.CashSales, closed.CardSales, closed.Refunds, closed.Expenses, closed.SaleCount));
+        Assert.Equal((600m, 200m, 400m, 50m, 2), (closed.CashSales, closed.CardSales, closed.Refunds, closed.Expenses, closed.SaleCount));
         Assert.Equal(1150m, closed.ExpectedCash);
         Assert.Equal((-50m, false), (closed.Session.Difference!.Value, closed.Session.IsOpen));
         cart = new Cart();
