@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Markup;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -18,8 +19,12 @@ public partial class App : System.Windows.Application
 
     protected override async void OnStartup(StartupEventArgs e)
     {
+        // Les StringFormat des vues suivent la langue des éléments : montants et dates en français.
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage("fr-FR")));
         base.OnStartup(e);
-        var services = new ServiceCollection().AddClickCore(new AppPaths()).AddLogging();
+        var paths = new AppPaths();
+        var services = new ServiceCollection().AddClickCore(paths)
+            .AddLogging(b => b.AddFile(Path.Combine(paths.LogsDir, "bellano-{Date}.log")));
         services.AddSingleton<Toasts>();
         services.AddSingleton<DialogService>();
         services.AddSingleton<Navigator>();
@@ -66,7 +71,8 @@ public partial class App : System.Windows.Application
     private static async Task RunAutoBackupAsync()
     {
         try { await Services.GetRequiredService<AutoBackupService>().RunIfDueAsync(); }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or BellaNo.Domain.BusinessException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException
+                                   or Microsoft.Data.Sqlite.SqliteException or BellaNo.Domain.BusinessException)
         {
             Services.GetRequiredService<ILogger<App>>().LogError(ex, "Sauvegarde automatique");
             Services.GetRequiredService<Toasts>().Warning("Sauvegarde automatique impossible : " + ex.Message);
