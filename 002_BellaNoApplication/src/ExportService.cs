@@ -16,7 +16,6 @@ public static class ExportService
     {
         null => "",
         decimal d => d.ToString("N2", French),
-        DateTime t => t.ToString("dd/MM/yyyy HH:mm", French),
         IFormattable f => f.ToString(null, French),
         _ => value.ToString() ?? "",
     };
@@ -107,9 +106,6 @@ public static class ExportService
                         null => Blank.Value,
                         decimal d => d,
                         int n => n,
-                        double d => d,
-                        DateTime t => t,
-                        bool b => b,
                         var v => Text(v),
                     };
             ws.Columns().AdjustToContents();

@@ -149,7 +149,7 @@ public sealed class PhoneService(IDbContextFactory<ClickDbContext> f, UserSessio
         db.PhoneUnits.Add(unit);
 
         // Each device adds exactly one unit to the product's stock. The movement type is Purchase
-        // when linked to a purchase, and Entry otherwise.
+        // when linked to a purchase, and In otherwise.
         db.ApplyStock(product, 1, purchaseId is null ? StockMovementType.In : StockMovementType.Purchase,
             user.Id, now, "Téléphone " + unit.InternalCode, input.PurchasePrice,
             purchaseId: purchaseId);

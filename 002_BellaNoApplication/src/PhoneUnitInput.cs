@@ -24,7 +24,7 @@ public sealed record PhoneUnitInput
     public string? Imei2 { get; init; }
     public string? SerialNumber { get; init; }
     /// <summary>
-    /// Standard is what a handset gets when the caller sets no condition.
+    /// New is what a handset gets when the caller sets no condition.
     /// </summary>
     public PhoneCondition Condition { get; init; } = PhoneCondition.New;
     public string? CosmeticState { get; init; }

@@ -98,14 +98,14 @@ public sealed class RepairService : ServiceBase
 	public async Task SetStatusAsync(int id, RepairStatus status)
 	{
 		User user = Session.Require(Permission.Repairs);
-		// Livre and Annule carry side effects, such as the delivery date and the stock return,
+		// Delivered and Cancelled carry side effects, such as the delivery date and the stock return,
 		// that only DeliverAsync and CancelAsync perform.
 		if (status is RepairStatus.Delivered or RepairStatus.Cancelled)
 			throw new BusinessException("Utilisez « Livrer » ou « Annuler » pour ce statut.");
 		await using ClickDbContext db = await DbAsync();
 		Repair repair = await LoadOpenAsync(db, id);
 		repair.Status = status;
-		// CompletedAt tracks only the Termine status. Moving back to any other status clears it.
+		// CompletedAt tracks only the Ready status. Moving back to any other status clears it.
 		repair.CompletedAt = status == RepairStatus.Ready ? Now : null;
 		repair.UpdatedAt = Now;
 		db.Audit(user.Id, "Statut réparation", repair.Number + " → " + RepairLabels.Status(status), Now);
@@ -194,7 +194,7 @@ public sealed class RepairService : ServiceBase
 		if (amount <= 0) throw new BusinessException("Montant invalide.");
 		await using ClickDbContext db = await DbAsync();
 		Repair repair = await LoadOpenAsync(db, repairId);
-		// Payment is only taken on Termine repairs. This keeps the amount fixed before money comes
+		// Payment is only taken on Ready repairs. This keeps the amount fixed before money comes
 		// in.
 		if (repair.Status != RepairStatus.Ready)
 			throw new BusinessException("Le paiement se fait une fois la réparation terminée.");
@@ -284,7 +284,7 @@ public sealed class RepairService : ServiceBase
 		await using ClickDbContext db = await DbAsync();
 		// Now.Date is midnight of the current day, so a delivery counts from 00:00 onwards.
 		DateTime today = Now.Date;
-		// Open covers only these three statuses. Termine is counted separately, and any other
+		// Open covers only these three statuses. Ready is counted separately, and any other
 		// status falls into neither count.
 		int open = await db.Repairs.CountAsync(r => r.Status == RepairStatus.Received || r.Status == RepairStatus.InProgress
 			|| r.Status == RepairStatus.WaitingPart);
@@ -296,7 +296,7 @@ public sealed class RepairService : ServiceBase
 	/// <summary>Réparations d'un même client.</summary>
 	public async Task<List<Repair>> CustomerRepairsAsync(int customerId)
 	{
-		// This list needs the Customers permission rather than Repairs.
+		// This list needs the Clients permission rather than Repairs.
 		Session.Require(Permission.Clients);
 		await using ClickDbContext db = await DbAsync();
 		return await db.Repairs.AsNoTracking().Where(r => r.CustomerId == customerId).OrderByDescending(r => r.Id).ToListAsync();

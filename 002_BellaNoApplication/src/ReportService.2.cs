@@ -86,7 +86,7 @@ public sealed class ReportService(IDbContextFactory<BellaNo.Infrastructure.Click
     {
         var cur = Session.Current ?? throw new PermissionDeniedException("Aucun utilisateur connecté.");
         bool full = cur.Has(Permission.Reports), canProfit = full && cur.Has(Permission.CostPrices);
-        // Without ViewSales, every figure and the recent list cover only the current user's sales.
+        // Without Reports, every figure and the recent list cover only the current user's sales.
         int? userId = full ? null : cur.Id;
         var today = await BuildInternalAsync(ReportPeriod.For(PeriodKind.Today, Now), canProfit, userId);
         // Yesterday and the week never need profit, so profit is skipped for them.

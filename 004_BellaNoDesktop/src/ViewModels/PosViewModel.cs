@@ -91,7 +91,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
         _byBarcode.Clear();
         if (!_session.Has(Permission.Products)) return;
         // The whole catalog is loaded with no limit, so scans can be matched without a database
-        // call. A user without CatalogView gets an empty cache, so every scan goes through the
+        // call. A user without Products gets an empty cache, so every scan goes through the
         // remote lookups.
         foreach (var p in await _catalog.SearchProductsAsync(null, take: int.MaxValue))
             foreach (var b in p.Barcodes) _byBarcode[b.Code] = (p, b.PackQuantity);
@@ -222,7 +222,7 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     private async Task UnknownCodeAsync(string code, decimal qty)
     {
         ScanError($"Code inconnu : {code}");
-        // Only users with CatalogManage are offered to create the missing product; everyone else
+        // Only users with Products are offered to create the missing product; everyone else
         // just gets the error sound and message.
         if (!_session.Has(Permission.Products)) return;
         if (!Dialogs.Confirm("Produit inconnu", $"Le code-barres {code} n'existe pas.\nVoulez-vous créer ce produit maintenant ?", "Créer le produit")) return;
