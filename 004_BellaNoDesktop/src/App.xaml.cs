@@ -19,12 +19,14 @@ public partial class App : System.Windows.Application
 
     protected override async void OnStartup(StartupEventArgs e)
     {
-        // Les StringFormat des vues suivent la langue des éléments : montants et dates en français.
+        // Les StringFormat des vues (Run compris) suivent la langue des éléments : montants et dates en français.
         FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage("fr-FR")));
+        FrameworkContentElement.LanguageProperty.OverrideMetadata(typeof(System.Windows.Documents.TextElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage("fr-FR")));
         base.OnStartup(e);
         var paths = new AppPaths();
         var services = new ServiceCollection().AddClickCore(paths)
-            .AddLogging(b => b.AddFile(Path.Combine(paths.LogsDir, "bellano-{Date}.log")));
+            .AddLogging(b => b.AddFile(Path.Combine(paths.LogsDir, "bellano-{Date}.log"),
+                levelOverrides: new Dictionary<string, LogLevel> { ["Microsoft.EntityFrameworkCore"] = LogLevel.Warning }));
         services.AddSingleton<Toasts>();
         services.AddSingleton<DialogService>();
         services.AddSingleton<Navigator>();
