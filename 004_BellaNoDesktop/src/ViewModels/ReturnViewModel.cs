@@ -24,7 +24,6 @@ public sealed partial class ReturnViewModel(SaleService sales) : DialogViewModel
     public override double DialogWidth => 760;
 
     public ObservableCollection<ReturnLineItem> Lines { get; } = [];
-    public IReadOnlyList<PaymentKind> RefundKinds { get; } = [PaymentKind.Cash, PaymentKind.Card, PaymentKind.Other];
 
     [ObservableProperty] private string _reason = "";
     [ObservableProperty] private PaymentKind _refundKind = PaymentKind.Cash;
