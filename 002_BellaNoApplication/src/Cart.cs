@@ -23,17 +23,22 @@ public sealed class Cart : System.ComponentModel.INotifyPropertyChanged
     {
         Lines.CollectionChanged += (_, e) =>
         {
+            // A moved line is both old and new, so it is unsubscribed before it is subscribed again.
+            foreach (CartLine line in e.OldItems ?? System.Array.Empty<CartLine>())
+                line.PropertyChanged -= OnLineChanged;
             foreach (CartLine line in e.NewItems ?? System.Array.Empty<CartLine>())
             {
                 // Any edit to a line's quantity or discount must refresh the cart totals, so every
                 // added line is subscribed here.
-                line.PropertyChanged += (_, _) => RaiseTotals();
+                line.PropertyChanged += OnLineChanged;
             }
             // This runs for every collection change, including removal, move and clear, so the
             // totals follow the list.
             RaiseTotals();
         };
     }
+
+    private void OnLineChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => RaiseTotals();
 
     public decimal Subtotal => Lines.Sum(l => l.Gross);
     public decimal DiscountTotal => Lines.Sum(l => l.Discount);

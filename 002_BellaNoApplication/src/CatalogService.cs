@@ -26,10 +26,14 @@ public sealed class CatalogService : ServiceBase
         var user = Session.Require(Permission.Products);
         await using var db = await DbAsync();
         name = Required(name, "Nom");
-        // Only the direct self-parent case is checked here; a category placed under one of its own
-        // descendants is not detected.
+        // A category cannot be its own parent, nor be placed under one of its own descendants:
+        // the new parent's ancestors are walked up to the root.
         if (parentId is not null && parentId == id)
             throw new BusinessException("Une catégorie ne peut pas être son propre parent.");
+        for (var ancestor = parentId; id is not null && ancestor is not null;
+             ancestor = await db.Categories.Where(x => x.Id == ancestor).Select(x => x.ParentId).FirstOrDefaultAsync())
+            if (ancestor == id)
+                throw new BusinessException("Une catégorie ne peut pas être placée sous une de ses sous-catégories.");
         // Names are unique per parent, not globally; id ?? 0 excludes the category being edited,
         // and matches nothing on create.
         if (await db.Categories.AnyAsync(x => x.Name == name && x.ParentId == parentId && x.Id != (id ?? 0)))

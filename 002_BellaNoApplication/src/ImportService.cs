@@ -214,9 +214,11 @@ public sealed class ImportService(IDbContextFactory<ClickDbContext> f, UserSessi
         var ws = wb.Worksheets.First();
         var range = ws.RangeUsed();
         if (range is null) return [];
-        // Formatted strings are the displayed text, and TryParseDecimal parses them afterwards. A
-        // sheet with no used range returns an empty table.
-        return range.Rows().Select(r => r.Cells().Select(cell => cell.GetFormattedString()).ToList()).ToList();
+        // Numbers are read as their value, since a displayed "1,250" would parse as 1.25; other
+        // cells are the displayed text, and TryParseDecimal parses them afterwards. A sheet with
+        // no used range returns an empty table.
+        return range.Rows().Select(r => r.Cells().Select(cell => cell.DataType == XLDataType.Number
+            ? cell.GetDouble().ToString(CultureInfo.InvariantCulture) : cell.GetFormattedString()).ToList()).ToList();
     }
 
     /// <summary>CSV séparé par « ; » (Excel français) ou « , », guillemets tolérés.</summary>

@@ -82,7 +82,7 @@ public sealed class PurchaseService(IDbContextFactory<ClickDbContext> f, UserSes
             var line = purchase.Lines[i];
             var p = products[line.ProductId];
 
-            if (req.Lines[i].Phones is { } phones)
+            if (p.Kind == ProductKind.Phone && req.Lines[i].Phones is { } phones)
             {
                 // Chaque téléphone arrive avec son IMEI : stock sérialisé.
                 foreach (var ph in phones)

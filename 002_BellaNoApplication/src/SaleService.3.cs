@@ -161,11 +161,11 @@ public sealed partial class SaleService
 
             // Remboursement de la ligne ; solde pour éviter l'erreur d'arrondi cumulée.
             var returnedQty = sl.Quantity - sl.ReturnedQuantity;
-            // What earlier returns already refunded is recomputed with the same proportional
-            // rounding, so the final return takes the exact remainder. For example LineTotal
-            // 100.00 over 3 units: returning 1 gives 33.33, then 2 more gives 100.00 - 33.33 =
-            // 66.67.
-            var alreadyRefunded = Money.Round(sl.LineTotal * sl.ReturnedQuantity / sl.Quantity);
+            // What earlier returns, and earlier lines of this one, actually refunded is summed, so
+            // the final return takes the exact remainder. For example LineTotal 100.00 over 3
+            // units returned one by one gives 33.33, 33.33, then 100.00 - 66.66 = 33.34.
+            var alreadyRefunded = (await db.SaleReturnLines.Where(x => x.SaleLineId == sl.Id).Select(x => x.Amount).ToListAsync()).Sum()
+                + ret.Lines.Where(x => x.SaleLineId == sl.Id).Sum(x => x.Amount);
             var amount = rl.Quantity == returnedQty ? sl.LineTotal - alreadyRefunded : Money.Round(sl.LineTotal * rl.Quantity / sl.Quantity);
             // Updated before the next line so a request listing the same sale line twice is
             // checked against the reduced remaining quantity.

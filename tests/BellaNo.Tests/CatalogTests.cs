@@ -1,5 +1,6 @@
 using BellaNo.Application;
 using BellaNo.Domain;
+using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 
 namespace BellaNo.Tests;
@@ -58,6 +59,7 @@ public class CatalogTests
         var a = await catalog.SaveCategoryAsync(null, "Supports", null, parent.Id, "📦", "#3B82F6", true);
         var b = await catalog.SaveCategoryAsync(null, "Chargeurs voiture", null, parent.Id, "📦", "#3B82F6", true);
         await Assert.ThrowsAsync<BusinessException>(() => catalog.SaveCategoryAsync(a.Id, "Supports", null, a.Id, "📦", "#3B82F6", true));
+        await Assert.ThrowsAsync<BusinessException>(() => catalog.SaveCategoryAsync(parent.Id, "Accessoires auto", null, a.Id, "📦", "#3B82F6", true));
         await Assert.ThrowsAsync<BusinessException>(() => catalog.SaveCategoryAsync(null, "Supports", null, parent.Id, "📦", "#3B82F6", true));
 
         await catalog.MoveCategoryAsync(b.Id, -1);
@@ -90,6 +92,16 @@ public class CatalogTests
         Assert.Equal((12m, ProductKind.Accessory, "Câbles"), (cable.Quantity, cable.Kind, cable.Category!.Name));
         await using var db = shop.Db();
         Assert.Equal(3, await db.Products.CountAsync());
+
+        var sheet = Path.Combine(shop.Paths.Root, "produits.xlsx");
+        using (var book = new XLWorkbook())
+        {
+            var cells = book.AddWorksheet("Produits");
+            (cells.Cell(1, 1).Value, cells.Cell(1, 2).Value, cells.Cell(2, 1).Value, cells.Cell(2, 2).Value) = ("Nom", "Prix de vente", "Housse", 1250);
+            cells.Cell(2, 2).Style.NumberFormat.Format = "#,##0";
+            book.SaveAs(sheet);
+        }
+        Assert.Equal(1250m, (await import.PreviewAsync(sheet))[0].SalePrice);
     }
 
     [Fact]

@@ -21,7 +21,7 @@ public class PurchaseTests
 
         var purchase = await shop.Get<PurchaseService>().CreateAsync(new PurchaseRequest(supplier.Id, "F-77", Day, null,
         [
-            new(coque.Id, 10, 55), new(cable.Id, 4, 90),
+            new(coque.Id, 10, 55), new(cable.Id, 4, 90, []),
             new(model.Id, 2, 20000, [Phone("490154203237518"), Phone("356938035643809")]),
         ]));
 
