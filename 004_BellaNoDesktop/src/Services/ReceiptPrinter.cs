@@ -317,7 +317,7 @@ public sealed class ReceiptPrinter
                     Margin = new Thickness(0, 0, 0, 6)
                 });
             }
-            catch (Exception ex) when (ex is IOException or NotSupportedException)
+            catch (Exception ex) when (ex is IOException or NotSupportedException or FormatException or UnauthorizedAccessException)
             {
                 _log.LogWarning(ex, "Logo illisible");
             }

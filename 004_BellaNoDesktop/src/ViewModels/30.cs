@@ -108,6 +108,8 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
 
     public async Task OnNavigatedToAsync(object? parameter)
     {
+        // The categories are read first, so a failed read leaves the flag down.
+        List<Category> list = await _catalog.ListCategoriesAsync(true);
         // Setting Kind, SelectedCategory and SearchText below would each start a reload through
         // their change handlers; the flag holds those back so only the single reload at the end
         // runs.
@@ -115,7 +117,6 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
         Kind = ((parameter is ProductKind k) ? new ProductKind?(k) : null);
         CategoryOptions.Clear();
         CategoryOptions.Add(new CategoryOption(null, "Toutes les catégories"));
-        List<Category> list = await _catalog.ListCategoriesAsync(true);
         // Only two levels are listed: roots, each followed by its direct children with an indented
         // label. A category whose parent is missing from the list never appears.
         foreach (Category root in list.Where((Category c) => !c.ParentId.HasValue))

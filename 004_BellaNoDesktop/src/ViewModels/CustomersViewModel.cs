@@ -86,15 +86,19 @@ public sealed partial class CustomersViewModel : ViewModelBase, INavigable
         try
         {
             var sales = await _catalog.CustomerHistoryAsync(c.Id);
-            // Another customer may have been selected during the await; its own load will fill the
-            // lists, so these sales are discarded.
+            // Another customer may have been selected during each await; its own load will fill the
+            // lists, so these rows are discarded. A list is cleared again before it is filled, so
+            // two loads for a customer selected twice leave one copy.
             if (Selected != c) return;
+            History.Clear();
             foreach (var s in sales) History.Add(s);
             // Only closed sales count toward the total; for closed sales of 120 and 80 plus an
             // open one of 50, the total is 200.
             HistoryTotal = sales.Where(s => s.Status == SaleStatus.Completed).Sum(s => s.Total);
 
             var repairs = await _repairs.CustomerRepairsAsync(c.Id);
+            if (Selected != c) return;
+            Repairs.Clear();
             foreach (var r in repairs) Repairs.Add(new RepairRow(r));
         }
         catch (BusinessException ex) { Toasts.Error(ex.Message); }

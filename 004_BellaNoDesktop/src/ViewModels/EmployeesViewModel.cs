@@ -90,6 +90,7 @@ public sealed partial class EmployeesViewModel : ViewModelBase, INavigable
     [RelayCommand]
     private async Task DeleteRoleAsync(Role role)
     {
+        if (!IsOwner) return;
         // System roles are silently ignored, with no confirmation or message.
         if (role.IsSystem) return;
         if (!Dialogs.Confirm("Supprimer le rôle", $"Supprimer le rôle « {role.Name} » ?", "Supprimer", danger: true))

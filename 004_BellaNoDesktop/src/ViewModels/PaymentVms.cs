@@ -39,7 +39,7 @@ public sealed partial class PaymentViewModel : DialogViewModelBase
     /// Switching method changes whether typed text or the total is used, so the derived values must
     /// refresh too.
     /// </summary>
-    [ObservableProperty][NotifyPropertyChangedFor(nameof(IsCash))][NotifyPropertyChangedFor(nameof(Change))][NotifyPropertyChangedFor(nameof(Received))] private PaymentMethod? _selectedMethod;
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(IsCash))][NotifyPropertyChangedFor(nameof(Change))][NotifyPropertyChangedFor(nameof(Received))][NotifyPropertyChangedFor(nameof(IsInsufficient))] private PaymentMethod? _selectedMethod;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(Change))][NotifyPropertyChangedFor(nameof(Received))][NotifyPropertyChangedFor(nameof(IsInsufficient))] private string _amountText;
     [ObservableProperty] private string? _error;
 

@@ -94,7 +94,10 @@ public sealed partial class PhonesViewModel : ViewModelBase, INavigable
             var events = await _phones.HistoryAsync(row.Unit.Id);
             // Quick selection changes start several history loads; a load whose row is no longer
             // selected discards its events rather than mixing them into the newer row's history.
+            // The list is cleared again before it is filled, so two loads for a row selected twice
+            // leave one copy.
             if (Selected != row) return;
+            History.Clear();
             foreach (var e in events) History.Add(e);
         }
         catch (BusinessException ex) { Toasts.Error(ex.Message); }

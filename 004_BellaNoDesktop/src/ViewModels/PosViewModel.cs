@@ -111,11 +111,11 @@ public sealed partial class PosViewModel : ViewModelBase, INavigable
     {
         var code = raw.Trim();
         if (code.Length == 0) return;
-        // Stopwatch ticks are converted to 100 ns units so the debouncer gets a time base that
-        // does not depend on the machine's Stopwatch.Frequency. A code already read inside the
-        // window is dropped before the lock is taken, so a scanner that sends the same read twice
-        // adds one item, not two.
-        if (!_debouncer.Accept(code, Stopwatch.GetTimestamp() * 10_000_000L / Stopwatch.Frequency)) return; // double lecture
+        // Stopwatch ticks are converted to 100 ns units (TimeSpan ticks, with no overflow however
+        // long the machine has run) so the debouncer gets a time base that does not depend on the
+        // machine's Stopwatch.Frequency. A code already read inside the window is dropped before
+        // the lock is taken, so a scanner that sends the same read twice adds one item, not two.
+        if (!_debouncer.Accept(code, Stopwatch.GetElapsedTime(0).Ticks)) return; // double lecture
         // Scans are handled one at a time. Each scan can await phone and catalog lookups, and a
         // second scan arriving meanwhile must not read or write the barcode cache or the cart
         // until the first one finishes.

@@ -129,7 +129,10 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
             Category = Categories.FirstOrDefault(c => c.Id == product.CategoryId);
             // The category has to be set before this lookup, because setting it runs
             // OnCategoryChanged, which fills SubCategories. Otherwise the list would still be
-            // empty and the sub-category would come out null.
+            // empty and the sub-category would come out null. A deactivated sub-category is added
+            // back when it is the product's own, as its category is above.
+            if (_allCategories.FirstOrDefault(c => c.Id == product.SubCategoryId && !c.IsActive && c.ParentId == Category?.Id) is { } own)
+                SubCategories.Add(own);
             SubCategory = SubCategories.FirstOrDefault(c => c.Id == product.SubCategoryId);
             Unit = Units.FirstOrDefault(u => u.Id == product.UnitId);
             Supplier = Suppliers.FirstOrDefault(s => s.Id == product.SupplierId);

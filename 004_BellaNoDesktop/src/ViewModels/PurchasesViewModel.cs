@@ -31,11 +31,12 @@ public sealed partial class PurchasesViewModel(
     public bool IsOwner => _session.Current?.IsOwner ?? false;
     [ObservableProperty] private decimal _periodTotal;
     private bool _ready;
+    private int _loads;
 
     partial void OnFromChanged(DateTime? value)
     {
         // Reloads whenever a filter changes once the screen is ready. The task is discarded, so
-        // overlapping loads are not awaited or ordered.
+        // overlapping loads are not awaited; a load overtaken by a newer one drops its rows.
         if (_ready) _ = LoadAsync();
     }
 
@@ -114,9 +115,11 @@ public sealed partial class PurchasesViewModel(
         // The upper bound is exclusive: To = 15/03 becomes 16/03 00:00, so purchases made at any
         // time on the 15th are still included. With no To date the range is open-ended.
         DateTime b = To is { } to ? to.Date.AddDays(1) : DateTime.MaxValue;
+        var load = ++_loads;
         // Supplier filter: the "Tous les fournisseurs" entry has Id 0, so any Id of 0 or less is
         // passed as null, meaning no supplier filter.
         List<Purchase> list = await _purchases.ListAsync(a, b, Supplier is { Id: > 0 } s ? s.Id : null);
+        if (load != _loads) return;
         Items.Clear();
         foreach (Purchase p in list) Items.Add(p);
         // The total is taken from the loaded list, so it always matches the rows shown; an empty

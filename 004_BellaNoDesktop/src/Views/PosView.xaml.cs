@@ -21,7 +21,13 @@ public partial class PosView : UserControl
         // never leaves a stale view model able to pull focus here.
         InitializeComponent();
 
-        Loaded += (_, _) => FocusScan();
+        // Loaded subscribes again what Unloaded detached, once, when the view comes back with the
+        // same view model.
+        Loaded += (_, _) =>
+        {
+            if (DataContext is PosViewModel vm) { vm.FocusScanRequested -= FocusScan; vm.FocusScanRequested += FocusScan; }
+            FocusScan();
+        };
         DataContextChanged += (_, e) =>
         {
             if (e.OldValue is PosViewModel old) old.FocusScanRequested -= FocusScan;
