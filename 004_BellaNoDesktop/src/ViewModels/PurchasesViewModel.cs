@@ -31,7 +31,7 @@ public sealed partial class PurchasesViewModel(
     public bool IsOwner => _session.Current?.IsOwner ?? false;
     [ObservableProperty] private decimal _periodTotal;
     private bool _ready;
-    private int _loads;
+    private int _seq;
 
     partial void OnFromChanged(DateTime? value)
     {
@@ -115,11 +115,11 @@ public sealed partial class PurchasesViewModel(
         // The upper bound is exclusive: To = 15/03 becomes 16/03 00:00, so purchases made at any
         // time on the 15th are still included. With no To date the range is open-ended.
         DateTime b = To is { } to ? to.Date.AddDays(1) : DateTime.MaxValue;
-        var load = ++_loads;
+        var seq = ++_seq;
         // Supplier filter: the "Tous les fournisseurs" entry has Id 0, so any Id of 0 or less is
         // passed as null, meaning no supplier filter.
         List<Purchase> list = await _purchases.ListAsync(a, b, Supplier is { Id: > 0 } s ? s.Id : null);
-        if (load != _loads) return;
+        if (seq != _seq) return;
         Items.Clear();
         foreach (Purchase p in list) Items.Add(p);
         // The total is taken from the loaded list, so it always matches the rows shown; an empty

@@ -14,7 +14,7 @@ public sealed partial class ReportsViewModel : ViewModelBase, INavigable
 
     private readonly ReportService _reports;
     private readonly SettingsService _settings;
-    private int _loads;
+    private int _seq;
 
     public ReportsViewModel(ReportService reports, SettingsService settings)
     {
@@ -51,9 +51,9 @@ public sealed partial class ReportsViewModel : ViewModelBase, INavigable
         if (IsCustom && CustomFrom is not null && CustomTo is not null && CustomFrom > CustomTo)
             throw new BusinessException("La date de début doit précéder la date de fin.");
         // A load overtaken by a newer one, after a quick change of period, drops its report.
-        var load = ++_loads;
+        var seq = ++_seq;
         var r = await _reports.BuildAsync(ReportPeriod.For(Kind, DateTime.Now, CustomFrom, CustomTo));
-        if (load != _loads) return;
+        if (seq != _seq) return;
         Report = r;
         DailyValues = r.Daily.Select(d => d.Revenue).ToList();
         // Up to a week, labels carry the weekday, such as "lun. 03" in fr-FR. Longer periods use a
