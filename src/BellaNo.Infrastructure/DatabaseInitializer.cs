@@ -65,12 +65,12 @@ public sealed class DatabaseInitializer
 
         if (!await db.Units.AnyAsync())
         {
-            var units = new[]
+            var units = new (string Name, string Symbol, bool AllowsDecimal)[]
             {
                 ("Pièce", "pc", false), ("Lot", "lot", false), ("Paquet", "paq", false),
                 ("Carton", "ctn", false), ("Mètre", "m", true),
             };
-            db.Units.AddRange(units.Select(u => new Unit { Name = u.Item1, Symbol = u.Item2, AllowsDecimal = u.Item3, IsSystem = true }));
+            db.Units.AddRange(units.Select(u => new Unit { Name = u.Name, Symbol = u.Symbol, AllowsDecimal = u.AllowsDecimal, IsSystem = true }));
             // Units are saved straight away; the other seeds are saved together by the final
             // SaveChangesAsync.
             await db.SaveChangesAsync();
@@ -86,7 +86,7 @@ public sealed class DatabaseInitializer
 
         if (!await db.Categories.AnyAsync())
         {
-            var cats = new[]
+            var cats = new (string Name, string Description, string Icon, string Color)[]
             {
                 ("Téléphones", "Smartphones neufs et d'occasion", "📱", "#3B82F6"),
                 ("Protections", "Coques, vitres de protection…", "🛡️", "#EC4899"),
@@ -102,7 +102,7 @@ public sealed class DatabaseInitializer
             int order = 0;
             db.Categories.AddRange(cats.Select(c => new Category
             {
-                Name = c.Item1, Description = c.Item2, Icon = c.Item3, Color = c.Item4, SortOrder = order++
+                Name = c.Name, Description = c.Description, Icon = c.Icon, Color = c.Color, SortOrder = order++
             }));
         }
 
