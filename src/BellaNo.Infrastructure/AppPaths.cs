@@ -30,7 +30,7 @@ public sealed class AppPaths
     public string LogsDir => Path.Combine(Root, "logs");
     public string ImagesDir => Path.Combine(Root, "images");
 
-    // Mode entreprise (Phase 2) : licence + anti-recul d'horloge.
+    // Mode entreprise : licence + anti-recul d'horloge.
     public string LicensePath => Path.Combine(DataDir, "license.mclicklic");
     public string ClockAnchorPath => Path.Combine(DataDir, "clock.anchor");
 
