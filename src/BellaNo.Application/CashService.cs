@@ -73,13 +73,13 @@ public sealed class CashService : ServiceBase
 
         // A sale or repair payment with no payment method matches no kind, so it counts in
         // SalesCount but in none of the three totals.
-        static decimal byKind(PaymentKind k, IEnumerable<Sale> s, IEnumerable<RepairPayment> r)
+        static decimal ByKind(PaymentKind k, IEnumerable<Sale> s, IEnumerable<RepairPayment> r)
             => s.Where(x => x.PaymentMethod?.Kind == k).Sum(x => x.Total)
                + r.Where(p => p.PaymentMethod?.Kind == k).Sum(p => p.Amount);
 
-        decimal cash = byKind(PaymentKind.Cash, sales, repairs);
-        decimal card = byKind(PaymentKind.Card, sales, repairs);
-        decimal other = byKind(PaymentKind.Other, sales, repairs);
+        decimal cash = ByKind(PaymentKind.Cash, sales, repairs);
+        decimal card = ByKind(PaymentKind.Card, sales, repairs);
+        decimal other = ByKind(PaymentKind.Other, sales, repairs);
         decimal refund = refunds.Sum();
         decimal expenses = cs.ExpensesList.Sum(e => e.Amount);
         return new CashSummary(cs, cash, card, other, refund, expenses, sales.Count(x => x.Status == SaleStatus.Completed));
@@ -91,8 +91,8 @@ public sealed class CashService : ServiceBase
         User user = Session.Require(Permission.Cash);
         NonNegative(countedCash, "Montant compté");
         await using ClickDbContext db = await DbAsync();
-        CashSession? open = await db.CashSessions.FirstOrDefaultAsync(x => x.ClosedAt == null);
-        CashSession cs = open ?? throw new BusinessException("Aucune caisse ouverte.");
+        CashSession cs = await db.CashSessions.FirstOrDefaultAsync(x => x.ClosedAt == null)
+                         ?? throw new BusinessException("Aucune caisse ouverte.");
         // The summary reads through its own context with no tracking, so the totals are taken
         // before this session's closing fields change.
         CashSummary s = await SummaryAsync(cs.Id);

@@ -160,13 +160,13 @@ public sealed partial class SaleService
                 throw new BusinessException($"Quantité retournée supérieure à la quantité restante pour « {sl.ProductName} ».");
 
             // Remboursement de la ligne ; solde pour éviter l'erreur d'arrondi cumulée.
-            var returnedQty = sl.Quantity - sl.ReturnedQuantity;
+            var remainingQty = sl.Quantity - sl.ReturnedQuantity;
             // What earlier returns, and earlier lines of this one, actually refunded is summed, so
             // the final return takes the exact remainder. For example LineTotal 100.00 over 3
             // units returned one by one gives 33.33, 33.33, then 100.00 - 66.66 = 33.34.
             var alreadyRefunded = (await db.SaleReturnLines.Where(x => x.SaleLineId == sl.Id).Select(x => x.Amount).ToListAsync()).Sum()
                 + ret.Lines.Where(x => x.SaleLineId == sl.Id).Sum(x => x.Amount);
-            var amount = rl.Quantity == returnedQty ? sl.LineTotal - alreadyRefunded : Money.Round(sl.LineTotal * rl.Quantity / sl.Quantity);
+            var amount = rl.Quantity == remainingQty ? sl.LineTotal - alreadyRefunded : Money.Round(sl.LineTotal * rl.Quantity / sl.Quantity);
             // Updated before the next line so a request listing the same sale line twice is
             // checked against the reduced remaining quantity.
             sl.ReturnedQuantity += rl.Quantity;

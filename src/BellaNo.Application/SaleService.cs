@@ -12,7 +12,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
     /// Kept to read the checkout settings (out-of-stock blocking) at the time of each sale rather
     /// than at construction.
     /// </summary>
-    private SettingsService sc = settings;
+    private SettingsService _settings = settings;
     public async Task<List<PaymentMethod>> PaymentMethodsAsync(){await using var db=await DbAsync();return await db.PaymentMethods.AsNoTracking().Where(p=>p.IsActive).OrderBy(p=>p.SortOrder).ToListAsync();}
 
     /// <summary>
@@ -43,7 +43,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
                 throw new PermissionDeniedException($"Remise totale ({totalDisc:N2} DA) supérieure à votre plafond ({user.MaxDiscount:N2} DA).");
         }
 
-        var settings=await sc.GetAsync();
+        var settings = await _settings.GetAsync();
         await using var db = await DbAsync();
 
         // Nouvelle tentative d'encaissement du même ticket : la vente déjà enregistrée

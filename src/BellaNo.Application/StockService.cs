@@ -10,8 +10,8 @@ namespace BellaNo.Application;
 /// </summary>
 public sealed class StockService : ServiceBase
 {
-    private SettingsService sh;
-    public StockService(IDbContextFactory<ClickDbContext> f, UserSession s, TimeProvider c, SettingsService settings) : base(f, s, c) { sh = settings; }
+    private SettingsService _settings;
+    public StockService(IDbContextFactory<ClickDbContext> f, UserSession s, TimeProvider c, SettingsService settings) : base(f, s, c) { _settings = settings; }
 
     public async Task<StockMovement> AdjustAsync(int productId, StockOperation op, decimal quantity, string? reason)
     {
@@ -56,7 +56,7 @@ public sealed class StockService : ServiceBase
 
     public async Task<List<StockAlert>> AlertsAsync()
     {
-        var cfg = await sh.GetAsync();
+        var cfg = await _settings.GetAsync();
         await using var db = await DbAsync();
         var products = await db.Products.AsNoTracking().Include(p => p.Category).Include(p => p.Unit)
             .Where(p => p.IsActive).ToListAsync();
