@@ -7,7 +7,7 @@ namespace BellaNo.Application;
 
 /// <summary>Actions destructives réservées au propriétaire.</summary>
 public sealed class AdminService(
-    Microsoft.EntityFrameworkCore.IDbContextFactory<ClickDbContext> f, UserSession s, TimeProvider c, BackupService backups) : ServiceBase(f, s, c)
+    IDbContextFactory<ClickDbContext> f, UserSession s, TimeProvider c, BackupService backups) : ServiceBase(f, s, c)
 {
     private readonly BackupService _backups = backups;
 

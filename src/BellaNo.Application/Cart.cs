@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using BellaNo.Domain;
 
 namespace BellaNo.Application;
@@ -10,10 +11,10 @@ namespace BellaNo.Application;
 /// Scanner un article déjà présent incrémente sa quantité plutôt que de dupliquer
 /// la ligne.
 /// </remarks>
-public sealed class Cart : System.ComponentModel.INotifyPropertyChanged
+public sealed class Cart : INotifyPropertyChanged
 {
     // GUID figé pour toute la durée du brouillon, renouvelé à chaque nouveau ticket.
-    public System.Guid SaleGuid { get; private set; } = System.Guid.NewGuid();
+    public Guid SaleGuid { get; private set; } = Guid.NewGuid();
     public int? HeldSaleId { get; set; }
     public int? CustomerId { get; set; }
 
@@ -24,9 +25,9 @@ public sealed class Cart : System.ComponentModel.INotifyPropertyChanged
         Lines.CollectionChanged += (_, e) =>
         {
             // A moved line is both old and new, so it is unsubscribed before it is subscribed again.
-            foreach (CartLine line in e.OldItems ?? System.Array.Empty<CartLine>())
+            foreach (CartLine line in e.OldItems ?? Array.Empty<CartLine>())
                 line.PropertyChanged -= OnLineChanged;
-            foreach (CartLine line in e.NewItems ?? System.Array.Empty<CartLine>())
+            foreach (CartLine line in e.NewItems ?? Array.Empty<CartLine>())
             {
                 // Any edit to a line's quantity or discount must refresh the cart totals, so every
                 // added line is subscribed here.
@@ -38,7 +39,7 @@ public sealed class Cart : System.ComponentModel.INotifyPropertyChanged
         };
     }
 
-    private void OnLineChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => RaiseTotals();
+    private void OnLineChanged(object? sender, PropertyChangedEventArgs e) => RaiseTotals();
 
     public decimal Subtotal => Lines.Sum(l => l.Gross);
     public decimal DiscountTotal => Lines.Sum(l => l.Discount);
@@ -141,7 +142,7 @@ public sealed class Cart : System.ComponentModel.INotifyPropertyChanged
             throw new BusinessException("Un téléphone se vend à l'unité : scannez chaque IMEI.");
         }
         // The quantity must be whole here. For example, 2.0 is accepted and 2.5 is rejected.
-        if (!line.AllowsDecimal && quantity != System.Math.Floor(quantity))
+        if (!line.AllowsDecimal && quantity != Math.Floor(quantity))
         {
             throw new BusinessException("Cette unité n'accepte que des quantités entières.");
         }
@@ -177,7 +178,7 @@ public sealed class Cart : System.ComponentModel.INotifyPropertyChanged
     {
         Lines.Clear();
         // A fresh GUID means the next sale is never sent with the previous ticket's identity.
-        SaleGuid = System.Guid.NewGuid();
+        SaleGuid = Guid.NewGuid();
         HeldSaleId = null;
         CustomerId = null;
         RaiseTotals();
@@ -195,7 +196,7 @@ public sealed class Cart : System.ComponentModel.INotifyPropertyChanged
         CustomerId,
         HeldSaleId);
 
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     private void RaiseTotals()
     {

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using BellaNo.Domain;
 using BellaNo.Infrastructure;
 
@@ -61,7 +62,7 @@ public sealed class RepairService : ServiceBase
 		await using ClickDbContext db = await DbAsync();
 		// The transaction covers NextNumberAsync together with the insert, so the REP number is
 		// taken and saved as one unit.
-		await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction tx = await db.Database.BeginTransactionAsync();
+		await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync();
 		// An existing customer is matched on phone number alone. When one is found, the name typed
 		// in is kept only on the repair, and the customer record is left unchanged.
 		Customer? customer = await db.Customers.FirstOrDefaultAsync(c => c.Phone == phone);
@@ -118,7 +119,7 @@ public sealed class RepairService : ServiceBase
 		User user = Session.Require(Permission.Repairs);
 		if (quantity <= 0) throw new BusinessException("Quantité invalide.");
 		await using ClickDbContext db = await DbAsync();
-		await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction tx = await db.Database.BeginTransactionAsync();
+		await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync();
 		Repair repair = await LoadOpenAsync(db, repairId);
 		EnsureNotPaid(repair);
 		// The product is read tracked, so the stock change made by ApplyStock is saved in the same
@@ -157,7 +158,7 @@ public sealed class RepairService : ServiceBase
 	{
 		User user = Session.Require(Permission.Repairs);
 		await using ClickDbContext db = await DbAsync();
-		await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction tx = await db.Database.BeginTransactionAsync();
+		await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync();
 		Repair repair = await LoadOpenAsync(db, repairId);
 		EnsureNotPaid(repair);
 		RepairPart part = repair.Parts.FirstOrDefault(p => p.Id == partId)
@@ -252,7 +253,7 @@ public sealed class RepairService : ServiceBase
 		User user = Session.Require(Permission.Repairs);
 		string why = Required(reason, "Motif d'annulation");
 		await using ClickDbContext db = await DbAsync();
-		await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction tx = await db.Database.BeginTransactionAsync();
+		await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync();
 		Repair repair = await LoadOpenAsync(db, repairId);
 		// A repair with any cash taken cannot be cancelled here, because cancelling would leave
 		// the payments with no repair to attach to.

@@ -1,9 +1,10 @@
 using Microsoft.EntityFrameworkCore;
 using BellaNo.Domain;
+using BellaNo.Infrastructure;
 
 namespace BellaNo.Application;
 
-public sealed class ReportService(IDbContextFactory<BellaNo.Infrastructure.ClickDbContext> f, UserSession s, TimeProvider c) : ServiceBase(f, s, c)
+public sealed class ReportService(IDbContextFactory<ClickDbContext> f, UserSession s, TimeProvider c) : ServiceBase(f, s, c)
 {
     public async Task<SalesReport> BuildAsync(ReportPeriod period)
     {

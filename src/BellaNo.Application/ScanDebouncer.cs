@@ -22,7 +22,7 @@ public sealed class ScanDebouncer
         // Only a repeat of the immediately previous code counts as a duplicate. The time gap is
         // measured from the last call, even one that was rejected.
         bool duplicate = code == _last
-            && System.TimeSpan.FromTicks(nowTicks - _lastTicks).TotalMilliseconds < WindowMs;
+            && TimeSpan.FromTicks(nowTicks - _lastTicks).TotalMilliseconds < WindowMs;
         // Rejected reads also reset the clock, so a code read again and again with short gaps
         // stays rejected.
         _last = code;
