@@ -6,7 +6,7 @@ namespace BellaNo.Application;
 
 /// <summary>
 /// Entree utilisee pour la creation et la modification d'un <see cref="PhoneUnit"/>
-/// via <see cref="PhoneUnitService"/>. L'etat METIER est un <see cref="PhoneCondition"/>
+/// via <see cref="PhoneService"/>. L'etat METIER est un <see cref="PhoneCondition"/>
 /// ; les etats cosmetiques / fonctionnels et la sante de batterie en sont des PRECISIONS
 /// optionnelles.
 /// </summary>

@@ -4,7 +4,7 @@ using BellaNo.Domain;
 
 /// <summary>
 /// Línea de una venta que aún no está en base de datos: el shape que el POS arma
-/// y <c>ConfirmarVenta.HacerAsync</c> consume (ProductId/Quantity/Discount/Barcode/PhoneUnitId).
+/// y <see cref="SaleService.CompleteAsync"/> consume (ProductId/Quantity/Discount/Barcode/PhoneUnitId).
 /// </summary>
 public sealed record SaleRequestLine(
     int ProductId,
@@ -14,7 +14,7 @@ public sealed record SaleRequestLine(
     int? PhoneUnitId = null);
 
 /// <summary>
-/// Petición de venta completa para <c>ConfirmarVenta.HacerAsync</c>. El <see cref="SaleGuid"/>
+/// Petición de venta completa para <see cref="SaleService.CompleteAsync"/>. El <see cref="SaleGuid"/>
 /// es la idempotency key generada por el caller (UI).
 /// </summary>
 /// <param name="SaleGuid">Idempotency key — único por venta.</param>

@@ -5,7 +5,7 @@ using BellaNo.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 
 // =======================================================================
-//  Journal des ventes, consultation, ticket, réimpression. (1A.5)
+//  Journal des ventes, consultation, ticket, réimpression.
 // =======================================================================
 namespace BellaNo.Application;
 
@@ -190,7 +190,7 @@ public sealed partial class SaleService
         // Saved first so the return's Id exists for the stock movements below.
         await db.SaveChangesAsync();
 
-        // 2) Stock : mêmes mouvements atomiques que la vente (prix de revient figé). (1A.3)
+        // 2) Stock : mêmes mouvements atomiques que la vente (prix de revient figé).
         var ids = ret.Lines.Where(l => l.Restock).Select(l => l.ProductId).Distinct().ToList();
         var products = await db.Products.Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id);
         foreach (var rl in ret.Lines.Where(l => l.Restock))

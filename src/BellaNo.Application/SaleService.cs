@@ -56,7 +56,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
 
         // La caisse et le mode de paiement de la vente sont portés par la vente elle-même :
         // sans eux, Sale.CashSessionId resterait nul — or ces colonnes servent au bilan
-        // financier de la clôture et au contrôle CA/Gain (CashSession.cs).
+        // financier de la clôture et au contrôle CA/Gain (CashService).
         var session=await db.CashSessions.FirstOrDefaultAsync(x=>x.ClosedAt==null)?? throw new BusinessException("La caisse n'est pas ouverte. Ouvrez la caisse avant d'encaisser.");
         var payment = await db.PaymentMethods.FirstOrDefaultAsync(m => m.Id == req.PaymentMethodId && m.IsActive)
                       ?? throw new BusinessException("Mode de paiement invalide.");
@@ -80,7 +80,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
         var units = await db.PhoneUnits.Where(u => phoneIds.Contains(u.Id)).ToDictionaryAsync(u => u.Id);
 
         // 2) Construction des lignes AVEC le coût figé (PMP) — jamais de « coût moyen global »
-        //    recalculé : il masquerait la baisse du prix d'achat et fausserait la marge (1A.7).
+        //    recalculé : il masquerait la baisse du prix d'achat et fausserait la marge.
         var soldUnits = new List<(SaleLine Line, PhoneUnit Unit)>();
         var sale = new Sale
         {
@@ -163,7 +163,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
         sale.DiscountTotal = sale.Lines.Sum(l => l.Discount);
         sale.Total = sale.Subtotal - sale.DiscountTotal;
         sale.TotalCost = Money.Round(sale.Lines.Sum(l => l.Quantity * l.UnitCost));
-        // Montant reçu et monnaie (1A.6) : copies propres à la vente, JAMAIS recalculées
+        // Montant reçu et monnaie : copies propres à la vente, JAMAIS recalculées
         // depuis la caisse — un ajustement de caisse écraserait sinon l'historique.
         if (payment.Kind == PaymentKind.Cash)
         {
@@ -196,7 +196,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
         // afterwards, and the movements and phone units point to them.
         await db.SaveChangesAsync();                        // attribue les Id
 
-        // 5) Stock + mouvements : MÊME contexte, donc MÊME transaction (1A.3).
+        // 5) Stock + mouvements : MÊME contexte, donc MÊME transaction.
         //    Atomique : jamais de vente enregistrée sans impact stock, ni l'inverse.
         foreach (var line in sale.Lines)
             db.ApplyStock(products[line.ProductId], -line.Quantity,
