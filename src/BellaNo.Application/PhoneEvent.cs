@@ -1,6 +1,3 @@
-using BellaNo.Infrastructure;
-using Microsoft.EntityFrameworkCore;
-
 namespace BellaNo.Application;
 
 /// <summary>Une ligne lisible de l'historique technico-commercial du telephone.</summary>

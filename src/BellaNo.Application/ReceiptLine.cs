@@ -1,7 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-using BellaNo.Domain;
-using BellaNo.Infrastructure;
-
 namespace BellaNo.Application;
 
 /// <summary>

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-
 using BellaNo.Domain;
-
 using BellaNo.Infrastructure;
 
 // =======================================================================

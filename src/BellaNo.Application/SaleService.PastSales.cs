@@ -1,7 +1,5 @@
 using BellaNo.Domain;
-
 using BellaNo.Infrastructure;
-
 using Microsoft.EntityFrameworkCore;
 
 // =======================================================================

@@ -1,19 +1,22 @@
 using Microsoft.EntityFrameworkCore;
-
 using BellaNo.Domain;
-
 using BellaNo.Infrastructure;
 
 namespace BellaNo.Application;
 
-public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, UserSession s, TimeProvider c,SettingsService settings) : ServiceBase(f,s,c)
+public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, UserSession s, TimeProvider c, SettingsService settings) : ServiceBase(f, s, c)
 {
     /// <summary>
     /// Kept to read the checkout settings (out-of-stock blocking) at the time of each sale rather
     /// than at construction.
     /// </summary>
     private SettingsService _settings = settings;
-    public async Task<List<PaymentMethod>> PaymentMethodsAsync(){await using var db=await DbAsync();return await db.PaymentMethods.AsNoTracking().Where(p=>p.IsActive).OrderBy(p=>p.SortOrder).ToListAsync();}
+
+    public async Task<List<PaymentMethod>> PaymentMethodsAsync()
+    {
+        await using var db = await DbAsync();
+        return await db.PaymentMethods.AsNoTracking().Where(p => p.IsActive).OrderBy(p => p.SortOrder).ToListAsync();
+    }
 
     /// <summary>
     /// Encaisse une vente. Le stock est géré ICI, dans une transaction :
@@ -57,7 +60,7 @@ public sealed partial class SaleService(IDbContextFactory<ClickDbContext> f, Use
         // La caisse et le mode de paiement de la vente sont portés par la vente elle-même :
         // sans eux, Sale.CashSessionId resterait nul — or ces colonnes servent au bilan
         // financier de la clôture et au contrôle CA/Gain (CashService).
-        var session=await db.CashSessions.FirstOrDefaultAsync(x=>x.ClosedAt==null)?? throw new BusinessException("La caisse n'est pas ouverte. Ouvrez la caisse avant d'encaisser.");
+        var session = await db.CashSessions.FirstOrDefaultAsync(x => x.ClosedAt == null) ?? throw new BusinessException("La caisse n'est pas ouverte. Ouvrez la caisse avant d'encaisser.");
         var payment = await db.PaymentMethods.FirstOrDefaultAsync(m => m.Id == req.PaymentMethodId && m.IsActive)
                       ?? throw new BusinessException("Mode de paiement invalide.");
 
