@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BellaNo.Application;
 using BellaNo.Desktop.Services;
+using BellaNo.Desktop.Ui;
 using BellaNo.Domain;
 
 namespace BellaNo.Desktop.ViewModels;
@@ -50,21 +51,21 @@ public sealed partial class ShellViewModel : ViewModelBase
     /// permission correspondante (le propriétaire voit tout).</summary>
     private static readonly NavEntry[] AllEntries =
     [
-        new("Accueil", "\uE80F", "HomeViewModel", null),
-        new("Nouvelle vente", "\uE7BF", "PosViewModel", Permission.Sales),
-        new("Réparations", "\uE90F", "RepairsViewModel", Permission.Repairs),
-        new("Téléphones", "\uE8EA", "PhonesViewModel", Permission.Stock),
-        new("Accessoires", "\uE7B8", "ProductsViewModel", Permission.Stock, ProductKind.Accessory),
-        new("Pièces détachées", "\uE90F", "ProductsViewModel", Permission.Stock, ProductKind.Part),
-        new("Stock", "\uE8F1", "StockViewModel", Permission.Stock),
-        new("Achats", "\uE719", "PurchasesViewModel", Permission.Purchases),
-        new("Fournisseurs", "\uE806", "SuppliersViewModel", Permission.Purchases),
-        new("Clients", "\uE716", "CustomersViewModel", Permission.Clients),
-        new("Statistiques", "\uE9D2", "ReportsViewModel", Permission.Reports),
-        new("Profils", "\uE77B", "EmployeesViewModel", null), // propriétaire uniquement (testé en plus)
-        new("Historique des ventes", "\uE81C", "HistoryViewModel", Permission.Sales),
-        new("Caisse", "\uE8C7", "CashRegisterViewModel", Permission.Cash),
-        new("Paramètres", "\uE713", "SettingsViewModel", Permission.Settings),
+        new("Accueil", Glyphs.Home, "HomeViewModel", null),
+        new("Nouvelle vente", Glyphs.Cart, "PosViewModel", Permission.Sales),
+        new("Réparations", Glyphs.Repair, "RepairsViewModel", Permission.Repairs),
+        new("Téléphones", Glyphs.Phone, "PhonesViewModel", Permission.Stock),
+        new("Accessoires", Glyphs.Product, "ProductsViewModel", Permission.Stock, ProductKind.Accessory),
+        new("Pièces détachées", Glyphs.Repair, "ProductsViewModel", Permission.Stock, ProductKind.Part),
+        new("Stock", Glyphs.Stock, "StockViewModel", Permission.Stock),
+        new("Achats", Glyphs.Purchase, "PurchasesViewModel", Permission.Purchases),
+        new("Fournisseurs", Glyphs.Supplier, "SuppliersViewModel", Permission.Purchases),
+        new("Clients", Glyphs.Customers, "CustomersViewModel", Permission.Clients),
+        new("Statistiques", Glyphs.Reports, "ReportsViewModel", Permission.Reports),
+        new("Profils", Glyphs.Employees, "EmployeesViewModel", null), // propriétaire uniquement (testé en plus)
+        new("Historique des ventes", Glyphs.History, "HistoryViewModel", Permission.Sales),
+        new("Caisse", Glyphs.Cash, "CashRegisterViewModel", Permission.Cash),
+        new("Paramètres", Glyphs.Settings, "SettingsViewModel", Permission.Settings),
     ];
 
     public ShellViewModel(MainViewModel main, Navigator navigator, UserSession session, SettingsService settings,
