@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.IO;
 using System.Printing;
 using System.Windows;
@@ -22,9 +23,9 @@ public sealed class ReceiptPrinter
     private readonly SettingsService _settings;
     private readonly LicenseService _license;
     private readonly Toasts _toasts;
-    private readonly Microsoft.Extensions.Logging.ILogger<ReceiptPrinter> _log;
+    private readonly ILogger<ReceiptPrinter> _log;
 
-    public ReceiptPrinter(SettingsService settings, LicenseService license, Toasts toasts, Microsoft.Extensions.Logging.ILogger<ReceiptPrinter> log)
+    public ReceiptPrinter(SettingsService settings, LicenseService license, Toasts toasts, ILogger<ReceiptPrinter> log)
     {
         _settings = settings; _license = license; _toasts = toasts; _log = log;
     }
@@ -234,7 +235,7 @@ public sealed class ReceiptPrinter
             dialog.PrintVisual(visual, description);
             return true;
         }
-        catch (Exception ex) when (ex is PrintSystemException or InvalidOperationException or System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is PrintSystemException or InvalidOperationException or Win32Exception)
         {
             _log.LogError(ex, "Échec d'impression {Description}", description);
             _toasts.Error("Impression impossible : " + ex.Message);

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -113,7 +114,7 @@ public sealed partial class HomeViewModel : ViewModelBase, INavigable
         Week = d.Last7Days.Select(x => x.Revenue).ToList();
         // Short day names use the French culture whatever the machine's culture is, and are cut to
         // three characters, so "lun." becomes "lun".
-        WeekLabels = d.Last7Days.Select(x => x.Day.ToString("ddd", new System.Globalization.CultureInfo("fr-FR"))[..3]).ToList();
+        WeekLabels = d.Last7Days.Select(x => x.Day.ToString("ddd", new CultureInfo("fr-FR"))[..3]).ToList();
         RecentSales.Clear();
         foreach (var s in d.RecentSales)
         {

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
+using System.Text;
 using BellaNo.Application;
 using BellaNo.Domain;
 
@@ -51,7 +52,7 @@ public sealed partial class ImportProductsViewModel : DialogViewModelBase
         {
             // CSV « ; » en UTF-8 avec BOM → s'ouvre directement dans Excel.
             File.WriteAllText(path, TemplateHeader + "\r\n",
-                new System.Text.UTF8Encoding(true));
+                new UTF8Encoding(true));
             Toasts.Success("Modèle CSV enregistré.");
         }
         catch (IOException ex) { Toasts.Error("Impossible d'écrire le fichier : " + ex.Message); }

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using BellaNo.Application;
+using BellaNo.Desktop.Services;
 
 namespace BellaNo.Desktop.ViewModels;
 
@@ -12,7 +13,7 @@ public sealed partial class MainViewModel(IServiceProvider services, LicenseServ
     [ObservableProperty] private object? _screen;
 
     /// <summary>Le hôte des toasts se monte sur chaque écran (fenêtre d'activation comprise).</summary>
-    public BellaNo.Desktop.Services.Toasts ToastHost => Toasts;
+    public Toasts ToastHost => Toasts;
 
     public async Task StartAsync()
     {

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -79,7 +80,7 @@ public sealed partial class HeldSalesViewModel : DialogViewModelBase
     public HeldSalesViewModel(SaleService sales) { _sales = sales; Items = new(); }
     public override string Title => "Tickets en attente";
     public override double DialogWidth => 620;
-    public System.Collections.ObjectModel.ObservableCollection<Sale> Items { get; }
+    public ObservableCollection<Sale> Items { get; }
     public int? ResumeId { get; private set; }
 
     private SaleService _sales;

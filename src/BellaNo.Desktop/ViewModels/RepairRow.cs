@@ -1,3 +1,4 @@
+using BellaNo.Application;
 using BellaNo.Domain;
 
 namespace BellaNo.Desktop.ViewModels;
@@ -7,7 +8,7 @@ namespace BellaNo.Desktop.ViewModels;
 /// </summary>
 public sealed record RepairRow(Repair Repair)
 {
-    public string StatusLabel => BellaNo.Application.RepairLabels.Status(Repair.Status);
+    public string StatusLabel => RepairLabels.Status(Repair.Status);
     public bool IsDone => Repair.Status == RepairStatus.Ready;
     public bool IsClosed => Repair.IsClosed;
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BellaNo.Application;
@@ -10,7 +11,7 @@ namespace BellaNo.Desktop.ViewModels;
 [RequiresPermission(Permission.Reports)]
 public sealed partial class ReportsViewModel : ViewModelBase, INavigable
 {
-    private static readonly System.Globalization.CultureInfo Fr = System.Globalization.CultureInfo.GetCultureInfo("fr-FR");
+    private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
 
     private readonly ReportService _reports;
     private readonly SettingsService _settings;

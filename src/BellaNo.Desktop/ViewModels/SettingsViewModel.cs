@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
+using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BellaNo.Application;
@@ -370,8 +371,8 @@ public sealed partial class SettingsViewModel : ViewModelBase, INavigable
         // A deep copy of the stored settings is taken through a JSON round trip, so fields this
         // screen does not edit are kept and the cached object from GetAsync is not changed before
         // SaveAsync. Fields set below overwrite the copy; everything else keeps its saved value.
-        var settings = System.Text.Json.JsonSerializer.Deserialize<ShopSettings>(
-            System.Text.Json.JsonSerializer.Serialize(await this.settings.GetAsync()))!;
+        var settings = JsonSerializer.Deserialize<ShopSettings>(
+            JsonSerializer.Serialize(await this.settings.GetAsync()))!;
         settings.ShopName = ShopName.Trim();
         settings.Address = string.IsNullOrWhiteSpace(Address) ? null : Address.Trim();
         settings.Phone = string.IsNullOrWhiteSpace(Phone) ? null : Phone.Trim();

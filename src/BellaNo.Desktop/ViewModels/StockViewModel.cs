@@ -86,7 +86,7 @@ public sealed partial class StockViewModel : ViewModelBase, INavigable
     [ObservableProperty] private DateTime? _historyTo = DateTime.Today;
     [ObservableProperty] private bool _historySelectedOnly;
 
-    public async System.Threading.Tasks.Task OnNavigatedToAsync(object? parameter)
+    public async Task OnNavigatedToAsync(object? parameter)
     {
         var s = await _settings.GetAsync();
         ExpiryEnabled = s.ExpiryEnabled;

@@ -149,7 +149,7 @@ public partial class PosView : UserControl
     {
         // Keystrokes aimed at a text or password field are left alone so typing there is not
         // diverted.
-        if (Keyboard.FocusedElement is TextBox or System.Windows.Controls.PasswordBox) return;
+        if (Keyboard.FocusedElement is TextBox or PasswordBox) return;
         ScanBox.Focus();
         // The caret is moved to the end so further scanner characters append in order.
         ScanBox.AppendText(e.Text);
@@ -171,7 +171,7 @@ public partial class PosView : UserControl
         if (window is null || !window.IsActive) return false;
         // Combo boxes, and elements templated inside one, are excluded so opening a drop-down does
         // not snap focus back while an item is being chosen.
-        return Keyboard.FocusedElement is not (System.Windows.Controls.TextBox or System.Windows.Controls.PasswordBox or ComboBox or ComboBoxItem)
+        return Keyboard.FocusedElement is not (TextBox or PasswordBox or ComboBox or ComboBoxItem)
             && (Keyboard.FocusedElement as FrameworkElement)?.TemplatedParent is not ComboBox;
     }
 
