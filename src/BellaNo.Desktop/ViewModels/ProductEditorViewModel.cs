@@ -344,7 +344,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModelBase
                 return;
             }
 
-            ViewModelBase.Toasts.Success($"Produit « {Saved.Name} » enregistré.");
+            Toasts.Success($"Produit « {Saved.Name} » enregistré.");
             Close(true);
         });
     }

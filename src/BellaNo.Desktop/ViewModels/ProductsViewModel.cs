@@ -50,7 +50,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
     private int _count;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor("PageTitle")]
+    [NotifyPropertyChangedFor(nameof(PageTitle))]
     private ProductKind? _kind;
 
     public bool IsOwner => _session.Current?.IsOwner ?? false;
@@ -63,7 +63,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
             return;
         }
 
-        if (!ViewModelBase.Dialogs.Confirm("Supprimer le produit", "Supprimer définitivement « " + product.Name + " » ?", "Supprimer", danger: true))
+        if (!Dialogs.Confirm("Supprimer le produit", "Supprimer définitivement « " + product.Name + " » ?", "Supprimer", danger: true))
         {
             return;
         }
@@ -114,15 +114,15 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
         // their change handlers; the flag holds those back so only the single reload at the end
         // runs.
         _loading = true;
-        Kind = ((parameter is ProductKind k) ? new ProductKind?(k) : null);
+        Kind = parameter as ProductKind?;
         CategoryOptions.Clear();
         CategoryOptions.Add(new CategoryOption(null, "Toutes les catégories"));
         // Only two levels are listed: roots, each followed by its direct children with an indented
         // label. A category whose parent is missing from the list never appears.
-        foreach (Category root in list.Where((Category c) => !c.ParentId.HasValue))
+        foreach (Category root in list.Where(c => !c.ParentId.HasValue))
         {
             CategoryOptions.Add(new CategoryOption(root.Id, root.Name));
-            foreach (Category child in list.Where((Category c) => c.ParentId == root.Id))
+            foreach (Category child in list.Where(c => c.ParentId == root.Id))
             {
                 CategoryOptions.Add(new CategoryOption(child.Id, "    › " + child.Name));
             }
@@ -131,7 +131,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
         Category? category = parameter as Category;
         // A Category parameter preselects that category when it is present in the options;
         // otherwise, and for any other parameter, "all categories" is chosen.
-        SelectedCategory = ((category == null) ? CategoryOptions[0] : (CategoryOptions.FirstOrDefault((CategoryOption o) => o.Id == category.Id) ?? CategoryOptions[0]));
+        SelectedCategory = ((category == null) ? CategoryOptions[0] : (CategoryOptions.FirstOrDefault(o => o.Id == category.Id) ?? CategoryOptions[0]));
         if (parameter is string text)
         {
             SearchText = text;
@@ -173,11 +173,11 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
         }
         catch (BusinessException ex)
         {
-            ViewModelBase.Toasts.Error(ex.Message);
+            Toasts.Error(ex.Message);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            ViewModelBase.Toasts.Error("Chargement des produits impossible : " + ex2.Message);
+            Toasts.Error("Chargement des produits impossible : " + ex.Message);
         }
     }
 
@@ -189,7 +189,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
         int seq = ++_seq;
         // Inactive products are requested for any filter other than "Active", so both "Inactive"
         // and any other value fetch everything; int.MaxValue removes the result limit.
-        List<Product> list = await _catalog.SearchProductsAsync(SearchText, SelectedCategory?.Id, StatusFilter != "Active", 2147483647, Kind);
+        List<Product> list = await _catalog.SearchProductsAsync(SearchText, SelectedCategory?.Id, StatusFilter != "Active", int.MaxValue, Kind);
         if (seq != _seq)
         {
             return;
@@ -199,7 +199,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
         // to products that are not active.
         if (StatusFilter == "Inactive")
         {
-            list = list.Where((Product p) => !p.IsActive).ToList();
+            list = list.Where(p => !p.IsActive).ToList();
         }
 
         // The selection is kept by Id because the list is rebuilt with new instances; if the
@@ -211,7 +211,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
             Products.Add(item);
         }
 
-        Selected = Products.FirstOrDefault((Product p) => p.Id == selectedId);
+        Selected = Products.FirstOrDefault(p => p.Id == selectedId);
         Count = Products.Count;
     }
 
@@ -227,7 +227,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
         // A new product starts with the current kind, or Accessory when the screen shows all
         // kinds. The dialog opens only if loading succeeded, and the list reloads only if the
         // dialog returned true.
-        if (await RunAsync(() => vm.LoadAsync(null, null, Kind ?? ProductKind.Accessory)) && ViewModelBase.Dialogs.Show(vm) == true)
+        if (await RunAsync(() => vm.LoadAsync(null, null, Kind ?? ProductKind.Accessory)) && Dialogs.Show(vm) == true)
         {
             await ReloadAsync();
         }
@@ -249,7 +249,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
 
         ProductEditorViewModel vm = App.Services.GetRequiredService<ProductEditorViewModel>();
         // The kind passed here is only a default; an existing product is loaded by its Id.
-        if (await RunAsync(() => vm.LoadAsync(product.Id, null, ProductKind.Accessory)) && ViewModelBase.Dialogs.Show(vm) == true)
+        if (await RunAsync(() => vm.LoadAsync(product.Id, null, ProductKind.Accessory)) && Dialogs.Show(vm) == true)
         {
             await ReloadAsync();
         }
@@ -265,12 +265,12 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
         }
 
         bool activate = !product.IsActive;
-        if (!(activate ? ViewModelBase.Dialogs.Confirm("Réactiver le produit", "Réactiver « " + product.Name + " » ? Il sera de nouveau proposé à la vente.", "Réactiver") : ViewModelBase.Dialogs.Confirm("Désactiver le produit", "Désactiver « " + product.Name + " » ? Il ne sera plus proposé à la vente (l'historique est conservé).", "Désactiver", danger: true)))
+        if (!(activate ? Dialogs.Confirm("Réactiver le produit", "Réactiver « " + product.Name + " » ? Il sera de nouveau proposé à la vente.", "Réactiver") : Dialogs.Confirm("Désactiver le produit", "Désactiver « " + product.Name + " » ? Il ne sera plus proposé à la vente (l'historique est conservé).", "Désactiver", danger: true)))
         {
             return;
         }
 
-        await RunAsync(async delegate
+        await RunAsync(async () =>
         {
             await _catalog.SetProductActiveAsync(product.Id, activate);
             // The reload runs inside RunAsync, so a failure while reloading is reported the same
@@ -297,32 +297,26 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
 
         // The barcode for a single unit (pack quantity 1) is preferred; otherwise the first
         // barcode of any pack size is used.
-        string? text = product.Barcodes.FirstOrDefault((ProductBarcode b) => b.PackQuantity == 1m)?.Code;
-        if (text == null)
-        {
-            text = product.Barcodes.FirstOrDefault()?.Code;
-        }
-        string? code = text;
+        string? code = product.Barcodes.FirstOrDefault(b => b.PackQuantity == 1m)?.Code
+                       ?? product.Barcodes.FirstOrDefault()?.Code;
         if (code == null)
         {
-            ViewModelBase.Toasts.Warning("Ce produit n'a pas de code-barres. Ouvrez sa fiche et cliquez sur « Générer ».");
+            Toasts.Warning("Ce produit n'a pas de code-barres. Ouvrez sa fiche et cliquez sur « Générer ».");
             return;
         }
-        decimal? num = ViewModelBase.Dialogs.PromptNumber("Étiquettes", "Nombre d'étiquettes pour « " + product.Name + " ».", "Exemplaires", defaultCopies);
-        if (!num.HasValue)
+        if (Dialogs.PromptNumber("Étiquettes", "Nombre d'étiquettes pour « " + product.Name + " ».", "Exemplaires", defaultCopies) is not { } copies)
         {
             return;
         }
 
-        decimal valueOrDefault = num.GetValueOrDefault();
         // Accepts only whole numbers from 1 to 200, so 2.5 or 0 is refused before the cast to int.
-        if (valueOrDefault < 1m || valueOrDefault > 200m || valueOrDefault != decimal.Floor(valueOrDefault))
+        if (copies < 1m || copies > 200m || copies != decimal.Floor(copies))
         {
-            ViewModelBase.Toasts.Warning("Nombre d'exemplaires : de 1 à 200.");
+            Toasts.Warning("Nombre d'exemplaires : de 1 à 200.");
         }
         else
         {
-            await _printer.PrintLabelAsync("Étiquette " + product.Name, [product.Name, Money.Format(product.SalePrice, "DA")], code, (int)valueOrDefault);
+            await _printer.PrintLabelAsync("Étiquette " + product.Name, [product.Name, Money.Format(product.SalePrice, "DA")], code, (int)copies);
         }
     }
 
@@ -335,7 +329,7 @@ public sealed partial class ProductsViewModel : ViewModelBase, INavigable
         }
 
         ImportProductsViewModel importProductsViewModel = App.Services.GetRequiredService<ImportProductsViewModel>();
-        if (ViewModelBase.Dialogs.Show(importProductsViewModel) == true)
+        if (Dialogs.Show(importProductsViewModel) == true)
         {
             await ReloadAsync();
         }
