@@ -39,7 +39,7 @@ public sealed partial class StockViewModel : ViewModelBase, INavigable
             Toasts.Warning("Sélectionnez un mouvement.");
             return;
         }
-        var m = SelectedMovement.M;
+        var m = SelectedMovement.Movement;
         if (!Dialogs.Confirm("Annuler le mouvement",
             $"Annuler ce mouvement ({m.Quantity:+0.###;-0.###} sur « {m.Product?.Name} ») ?\nUn mouvement inverse sera enregistré.",
             "Annuler le mouvement", danger: true))

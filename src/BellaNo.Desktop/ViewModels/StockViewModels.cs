@@ -113,15 +113,15 @@ public sealed partial class StockMovementViewModel : DialogViewModelBase
 /// Ligne de l'historique, enrichie d'indications d'affichage : le sens de la
 /// variation (colorée côté vue) et un libellé humain du type de mouvement.
 /// </summary>
-public sealed record MovementRow(StockMovement M)
+public sealed record MovementRow(StockMovement Movement)
 {
     /// <summary>
     /// Zero counts as an entry, so a movement of 0 is shown with the "in" direction.
     /// </summary>
-    public bool IsIn => M.Quantity >= 0;
+    public bool IsIn => Movement.Quantity >= 0;
 
-    /// <summary>Type du mouvement, traduit (l'identifiant technique reste accessible dans <see cref="M"/>).</summary>
-    public string TypeLabel => M.Type switch
+    /// <summary>Type du mouvement, traduit (l'identifiant technique reste accessible dans <see cref="Movement"/>).</summary>
+    public string TypeLabel => Movement.Type switch
     {
         StockMovementType.Sale => "Vente",
         StockMovementType.SaleReversal => "Annulation de vente",
@@ -134,6 +134,6 @@ public sealed record MovementRow(StockMovement M)
         StockMovementType.InitialStock => "Stock initial",
         StockMovementType.RepairUse => "Pièce utilisée (réparation)",
         StockMovementType.ReturnToStock => "Pièce remise en stock (réparation)",
-        _ => M.Type.ToString()
+        _ => Movement.Type.ToString()
     };
 }
