@@ -201,13 +201,13 @@ public sealed partial class CashRegisterViewModel : ViewModelBase, INavigable
         return rows;
     }
 
-    public sealed record HistoryRow(CashSession S)
+    public sealed record HistoryRow(CashSession Session)
     {
         /// <summary>
         /// When Difference is null, both comparisons are false, so a session without a count is
         /// flagged neither short nor over.
         /// </summary>
-        public bool IsShort => S.Difference < 0;
-        public bool IsOver => S.Difference > 0;
+        public bool IsShort => Session.Difference < 0;
+        public bool IsOver => Session.Difference > 0;
     }
 }
