@@ -1,11 +1,14 @@
 using System.Windows;
+using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Threading;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using BellaNo.Application;
 using BellaNo.Desktop.Services;
 using BellaNo.Desktop.ViewModels;
+using BellaNo.Domain;
 using BellaNo.Infrastructure;
 
 namespace BellaNo.Desktop;
@@ -21,7 +24,7 @@ public partial class App : System.Windows.Application
     {
         // Les StringFormat des vues (Run compris) suivent la langue des éléments : montants et dates en français.
         FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage("fr-FR")));
-        FrameworkContentElement.LanguageProperty.OverrideMetadata(typeof(System.Windows.Documents.TextElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage("fr-FR")));
+        FrameworkContentElement.LanguageProperty.OverrideMetadata(typeof(TextElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage("fr-FR")));
         base.OnStartup(e);
         var paths = new AppPaths();
         var services = new ServiceCollection().AddClickCore(paths)
@@ -74,7 +77,7 @@ public partial class App : System.Windows.Application
     {
         try { await Services.GetRequiredService<AutoBackupService>().RunIfDueAsync(); }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException
-                                   or Microsoft.Data.Sqlite.SqliteException or BellaNo.Domain.BusinessException)
+                                   or SqliteException or BusinessException)
         {
             Services.GetRequiredService<ILogger<App>>().LogError(ex, "Sauvegarde automatique");
             Services.GetRequiredService<Toasts>().Warning("Sauvegarde automatique impossible : " + ex.Message);
